@@ -96,7 +96,7 @@ public partial class MainWindow : Window
             await Dispatcher.InvokeAsync(UpdateSerialText);
         });
         // Show the last known score in the tray tooltip straight away.
-        var cached = PcStats.Compare().current;
+        var cached = PcStats.Compare().last;
         if (cached != null) SetTrayProtection(cached.Score);
         _netTimer.Start();
         try { _net.Snapshot(); } catch { }
@@ -902,7 +902,7 @@ public partial class MainWindow : Window
         // after resuming.
         if (!DranotoPause.Active) _tray.Text = TrayText();
 
-        var current = PcStats.Compare().current;
+        var current = PcStats.Compare().last;
         // Only the first element of each issue is sent with the health report.
         var issues = current?.Issues.Select(i => i[0]).ToList() ?? new List<string>();
         AccountService.ReportHealthAsync(_protection, issues);
@@ -916,7 +916,7 @@ public partial class MainWindow : Window
     {
         int measured = await MeasureProtectionAsync();
         var cmp = PcStats.Compare();
-        var last = cmp.current;
+        var last = cmp.last;
         if (last == null) { SetTrayProtection(measured); return; }
 
         // The gap between the last raw protection figure and the last shown score stands for

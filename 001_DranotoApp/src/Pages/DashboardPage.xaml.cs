@@ -282,7 +282,7 @@ public partial class DashboardPage : UserControl, IPage
         Activity.ItemsSource = History.Load().Take(12).ToList();
         ShowStats();
         // Never leave the dashboard looking "found nothing" when there's plainly an issue: show the last scan's results.
-        var last = PcStats.Compare().Current;
+        var last = PcStats.Compare().last;
         if (last != null && _findings.Count == 0 && _scanning == 0)
         {
             SetScore(last.Score, last.Protection);
@@ -330,7 +330,7 @@ public partial class DashboardPage : UserControl, IPage
         // Filled in by Struggling with the drive that has the most room. The finding is only added
         // when a drive came back.
         DriveInfo? roomy = null;
-        if (SpaceBalancer.Struggling(ref roomy) && roomy != null)
+        if (SpaceBalancer.Struggling(out roomy) && roomy != null)
         {
             _findings.Add(new Finding("!", Ui.Brush("Warn"), $"Windows drive nearly full - {roomy.Name.TrimEnd('\\')} has {Fmt.Bytes(roomy.AvailableFreeSpace)} free", "Move big folders and unused files to the roomier drive. Open Drives → Space balancer.", "Drives", async () =>
             {
@@ -417,7 +417,7 @@ public partial class DashboardPage : UserControl, IPage
                 // An unknown antivirus state (def null) doesn't count against protection. Any
                 // firewall profile that is off does.
                 var protectedOk = (def == null || def.RealTimeProtectionEnabled) && anyOff;
-                var lastSnap = PcStats.Compare().Current; var found = lastSnap?.Issues.Count ?? 0;
+                var lastSnap = PcStats.Compare().last; var found = lastSnap?.Issues.Count ?? 0;
                 Headline.Text = protectedOk ? (found > 0 ? $"Protected · {found} thing(s) to tidy up" : "You're protected") : "Protection needs attention";
                 Headline.Foreground = Ui.Brush(!protectedOk ? "Warn" : found > 0 ? "Accent" : "Good");
                 Subline.Text = protectedOk
@@ -534,7 +534,7 @@ public partial class DashboardPage : UserControl, IPage
         {
             // The baseline is the last recorded snapshot. The update counts are carried over from
             // it unless the fix cleared them.
-            var before = PcStats.Compare().Current;   // compare against the last results on record
+            var before = PcStats.Compare().last;   // compare against the last results on record
             await ResolveAsync(new List<Finding> { f });
             var after = await MeasureAsync(includeUpdates: false, prev: before);   // recount WITHOUT re-scanning everything
             PcStats.Record(after);
@@ -555,7 +555,7 @@ public partial class DashboardPage : UserControl, IPage
         if (fixable.Count == 0) return;
         await Ui.RunAsync(sender, async () =>
         {
-            var before = PcStats.Compare().Current;
+            var before = PcStats.Compare().last;
             await ResolveAsync(fixable);
             var after = await MeasureAsync(includeUpdates: false, prev: before);
             PcStats.Record(after);

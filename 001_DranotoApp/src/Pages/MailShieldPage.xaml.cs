@@ -86,7 +86,7 @@ namespace Dranoto.App.Pages
                 {
                     var learned = await MailShield.LearnFromJunkAsync();
                     var accScans = ThunderbirdService.LastScan;
-                    Status.Text += $"\nJunk folders scanned in {accScans.Count(a => a.Learned > 0)} of {accScans.Count} account(s)" +
+                    Status.Text += $"\nJunk folders scanned in {accScans.Count(a => a.Folders > 0)} of {accScans.Count} account(s)" +
                                    (learned > 0 ? $" · learned {learned} new spammer(s)" : "");
                     if (learned > 0)
                     {
@@ -168,8 +168,8 @@ namespace Dranoto.App.Pages
                 var scan = ThunderbirdService.LastScan;
                 if (scan.Count > 0)
                     Identities.Text = "Scanned: " + string.Join(" · ", scan.Select(a => a.Account + " (" +
-                        (a.Learned == 0 ? "no spam folder synced"
-                                        : $"{a.Sent} spammer(s)") + ")"));
+                        (a.Folders == 0 ? "no spam folder synced"
+                                        : $"{a.Seen} spammer(s)") + ")"));
             }, "Protecting…");
         }
 

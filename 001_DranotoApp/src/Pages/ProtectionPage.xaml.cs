@@ -148,7 +148,7 @@ public partial class ProtectionPage : UserControl, IPage
     {
         if (!Ui.Confirm("Boot-time scan restarts your PC within about a minute and scans for ~15 minutes before Windows loads.\n\nSave your work first. Continue?"))
             return;
-        await Ui.RunAsync(sender, () => _av.ScanAsync(ScanKind.WindowsOffline, null, Ui.LogTo(ScanLog)));
+        await Ui.RunAsync(sender, () => _av.ScanAsync(ScanKind.Offline, null, Ui.LogTo(ScanLog)));
     }
 
     private async Task Scan(ScanKind kind, string? path = null)
@@ -199,7 +199,7 @@ public partial class ProtectionPage : UserControl, IPage
         {
             // An offline scan skips the guided path and the history entry. Its exit code goes
             // straight into the message below.
-            if (kind == ScanKind.WindowsOffline)
+            if (kind == ScanKind.Offline)
             {
                 r = await _av.ScanAsync(kind, path, log, _scanCts.Token);
             }

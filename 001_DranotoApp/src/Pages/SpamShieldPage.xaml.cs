@@ -319,7 +319,7 @@ public partial class SpamShieldPage : UserControl, IPage
             JunkMsg.Text = "";
             var report = ThunderbirdService.LastScan;
             var detail = string.Join("\n", report.Select(a =>
-                "   • " + a.Account + ": " + (a.Folders == 0 ? "no Junk folder synced yet" : $"{a.Senders} sender(s) in {a.Folders} junk folder(s)")));
+                "   • " + a.Account + ": " + (a.Folders == 0 ? "no Junk folder synced yet" : $"{a.Seen} sender(s) in {a.Folders} junk folder(s)")));
             TbStatus.Text = (_junk.Count == 0 ? $"Scanned {report.Count} account(s) - no junk senders found." : $"Scanned {report.Count} account(s) - {_junk.Count} senders found. Untick any that aren't spam, then report.")
                           + (detail.Length > 0 ? "\n" + detail : "")
                           + (report.Any(a => a.Folders == 0) ? "\nTip: open an account's Junk folder in Thunderbird once so it syncs, and Dranoto will include it next time." : "");

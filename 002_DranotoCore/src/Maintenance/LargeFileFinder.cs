@@ -17,4 +17,4 @@ public sealed class MoveCandidate
 	public bool Selected { get; set; } = true;
 }
 
-public sealed record MoveRecord(string Kind, string From, string To, DateTime When, string KnownFolder);
+public sealed record MoveRecord(string Kind, string From, string To, DateTime When, string? KnownFolder = null);

@@ -189,10 +189,15 @@ public static class UnusedApps
         var r = await Shell.RunAsync(file, args, TimeSpan.FromMinutes(20));
         var gone = await Task.Run(() =>
         {
-            // RegKey holds the full hive-prefixed name, but OpenSubKey wants a path relative to
-            // the hive.
-            using var k = Registry.LocalMachine.OpenSubKey(a.RegKey.Replace(@"HKEY_LOCAL_MACHINE\", ""));
-            return k is null;
+            // RegKey holds the full hive-prefixed name (HKLM or HKCU, either registry view), but
+            // OpenSubKey wants a path relative to the hive; gone means gone from both views.
+            var hive = a.RegKey.StartsWith(@"HKEY_CURRENT_USER\") ? RegistryHive.CurrentUser : RegistryHive.LocalMachine;
+            return new[] { RegistryView.Registry64, RegistryView.Registry32 }.All(view =>
+            {
+                using var b = RegistryKey.OpenBaseKey(hive, view);
+                using var k = b.OpenSubKey(a.RegKey[(a.RegKey.IndexOf('\\') + 1)..]);
+                return k is null;
+            });
         });
         // 3010 is the Windows "success, restart required" code. A vanished uninstall key also
         // counts, whatever the exit code.

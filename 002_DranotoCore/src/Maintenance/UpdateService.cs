@@ -30,7 +30,7 @@ public sealed class UpdateService
     /// <summary>Downloads + installs exactly the given titles through the same COM API, accepting each
     /// one's end-user licence. Progress lines are the WUA's own per-update result codes.</summary>
     public async Task<ShellResult> InstallWindowsUpdatesAsync(IEnumerable<WinUpdate> selected,
-        IProgress<string> progress, CancellationToken ct)
+        IProgress<string> progress, CancellationToken ct = default)
     {
         var titles = selected.Select(u => u.Title).ToList();
         // An empty selection starts no PowerShell and writes no History entry.
@@ -120,7 +120,7 @@ public sealed class UpdateService
         return list;
     }
 
-    public async Task<int> InstallAppUpdatesAsync(IEnumerable<AppUpdate> apps, IProgress<string> progress, CancellationToken ct)
+    public async Task<int> InstallAppUpdatesAsync(IEnumerable<AppUpdate> apps, IProgress<string> progress, CancellationToken ct = default)
     {
         int ok = 0;
         foreach (var a in apps)

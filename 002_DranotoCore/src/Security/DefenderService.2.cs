@@ -177,7 +177,7 @@ public sealed class DefenderService
         return r.ExitCode;
     }
 
-    public async Task<ShellResult> ScanAsync(ScanKind kind, string? path, IProgress<string>? progress, CancellationToken ct)
+    public async Task<ShellResult> ScanAsync(ScanKind kind, string? path = null, IProgress<string>? progress = null, CancellationToken ct = default)
     {
         if (kind == ScanKind.Offline)
         {

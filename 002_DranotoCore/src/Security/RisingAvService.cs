@@ -1,7 +1,6 @@
 using System.ServiceProcess;
 using System.Text.Json;
 using Microsoft.Win32;
-using Dranoto.Core.Build;
 using Dranoto.Core.Util;
 
 namespace Dranoto.Core.Security;

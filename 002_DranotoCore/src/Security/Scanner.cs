@@ -4,5 +4,3 @@ namespace Dranoto.Core.Security;
 /// Starts at 1, so Full is 2, Offline is 4, and default zero names no kind.
 /// </summary>
 public enum ScanKind { Quick = 1, Full, Custom, Offline }
-
-public enum Severity { Good, Info, Warning, Risk }

@@ -247,9 +247,9 @@ public static class SecurityTest
                     Fix = status.IsTamperProtected ? null
                         : status.PlatformTooOld ? (async () =>
                           {
-                              // Updates only the Defender platform, which makes Tamper Protection
-                              // available.
-                              var r = await def.UpdateSignaturesAsync(null, platformOnly: true);
+                              // Forces the Defender platform check, whose update makes Tamper
+                              // Protection available.
+                              var r = await def.UpdateSignaturesAsync(null, forcePlatformCheck: true);
                               return r.Ok ? "Defender updated - Tamper Protection is now in Windows Security" : "Update didn't finish - try again";
                           })
                         : status.TamperUnavailableReason == null ? () =>

@@ -4,7 +4,7 @@ namespace Dranoto.Core.Security;
 /// Declared from least to most severe. AuditItem.Icon shows ✖ for Critical and for any value past
 /// Warning.
 /// </summary>
-public enum Severity { Good, Info, Warning, Critical }
+public enum Severity { Good, Info, Warning, Critical, Risk = Critical, Ok = Good }
 
 /// <summary>
 /// Facts about the PC's security settings that the audit checks.

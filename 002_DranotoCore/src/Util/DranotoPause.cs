@@ -36,6 +36,9 @@ public static class DranotoPause
         }
     }
 
+    /// <summary>True while paused.</summary>
+    public static bool Active => Until != null;
+
     /// <summary>Pause for the given span; a null span means "until Dranoto is restarted".</summary>
     public static void PauseFor(TimeSpan? duration)
     {
