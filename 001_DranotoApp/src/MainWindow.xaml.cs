@@ -173,7 +173,7 @@ public partial class MainWindow : Window
     {
         var items = new List<object>
         {
-            new TrayMenu.Item("◈", "Open Dranoto", ShowFromTray, bold: true),
+            new TrayMenu.Item("◈", "Open Dranoto", ShowFromTray, Bold: true),
             new TrayMenu.Item("⚡", "Run Smart Scan", () => { ShowFromTray(); Navigate("Dashboard"); ((DashboardPage)GetPage("Dashboard")).RunAutoScanAsync(); }, "Check and tune your PC now"),
             new TrayMenu.Item("🛡", "Quick virus scan", () => { ShowFromTray(); Navigate("Protection"); ((ProtectionPage)GetPage("Protection")).StartQuickScan(); }),
             new TrayMenu.Item("✧", "Clean junk", () => { ShowFromTray(); Navigate("Cleanup"); }),
@@ -188,7 +188,7 @@ public partial class MainWindow : Window
             "-"
         };
         if (DranotoPause.Active)
-            items.Add(new TrayMenu.Item("▶", "Resume Dranoto", DranotoPause.Resume, "Paused " + DranotoPause.Describe(), bold: true));
+            items.Add(new TrayMenu.Item("▶", "Resume Dranoto", DranotoPause.Resume, "Paused " + DranotoPause.Describe(), Bold: true));
         items.Add(DranotoPause.Active ? "Pause for longer" : "Pause Dranoto");
         items.Add(new List<TrayMenu.Item>
         {
@@ -201,7 +201,7 @@ public partial class MainWindow : Window
         items.Add("-");
         items.Add(new TrayMenu.Item("⏻", "Exit Dranoto",
             () => { if (Ui.Confirm("Exit Dranoto?\nYour antivirus and firewall keep running, but Auto Care, Mail Shield and updates stop until Dranoto starts again.", "Dranoto")) ExitApp(); },
-            danger: true));
+            Danger: true));
         TrayMenu.Show(items);
     }
 
@@ -960,9 +960,12 @@ public partial class MainWindow : Window
 
     // ── Notifications ─────────────────────────────────────────────────────────
     public void Notify(string title, string text, NotifyKind kind = NotifyKind.Info,
-                       string? actionLabel = null, Action? onAction = null, bool userInitiated = false)
+                       string? actionLabel = null, Action? onAction = null, bool userInitiated = false,
+                       bool sticky = false, bool linger = false)
     {
-        Toasts.Show(title, text, kind, actionLabel, onAction, userInitiated);
+        // sticky stays until closed; linger stays a little longer than usual.
+        Toasts.Show(title, text, kind, actionLabel, onAction, userInitiated,
+                    sticky ? TimeSpan.FromHours(1) : linger ? TimeSpan.FromSeconds(20) : null);
     }
 
     // Runs Auto Care shortly after launch when it's due, once any scan has finished.

@@ -38,7 +38,7 @@ public static class Toasts
     }
 
     public static void Show(string title, string text, NotifyKind kind = NotifyKind.Info,
-                            string? actionLabel = null, Action? onAction = null, bool userInitiated = false)
+                            string? actionLabel = null, Action? onAction = null, bool userInitiated = false, TimeSpan? stay = null)
     {
         // Every notification is logged, including the ones suppressed by the check below.
         Log.Info($"[notify:{kind}] {title} - {text}");
@@ -54,7 +54,7 @@ public static class Toasts
                 // below never counts it while it fades out.
                 var oldest = Open[0]; Open.RemoveAt(0); oldest.Dismiss();
             }
-            ToastWindow w = new(title, text, kind, actionLabel, onAction);
+            ToastWindow w = new(title, text, kind, actionLabel, onAction, stay: stay);
             // Removing the closed window and restacking lets the cards above drop into the freed
             // slot. An evicted window is already out of Open, so the Remove has no effect for it.
             w.Closed += (_, _) => { Open.Remove(w); Restack(); };

@@ -6,7 +6,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using Dranoto.Core.Util;
-using Dranoto.Core.Win32;
 using WinForms = System.Windows.Forms;
 
 namespace Dranoto.App;

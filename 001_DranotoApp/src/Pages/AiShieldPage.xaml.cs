@@ -1,3 +1,7 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Media;
 using Dranoto.Core.Security;
 using Dranoto.Core.Util;
 
@@ -103,7 +107,7 @@ public partial class AiShieldPage : UserControl, IPage
                             // Reloading only on success keeps the row as it was when the fix
                             // throws.
                             try { var msg = await Task.Run(d.Fix); Ui.Main.Notify(d.Title, msg, NotifyKind.Success); await LoadAsync(); }
-                            catch (Exception ex) { Ui.Main.Notify(d.Title, ex.Message, NotifyKind.Warn); }
+                            catch (Exception ex) { Ui.Main.Notify(d.Title, ex.Message, NotifyKind.Warning); }
                         }, "Applying…");
                     };
                     actions.Children.Add(fix);

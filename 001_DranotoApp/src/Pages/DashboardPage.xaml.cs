@@ -511,7 +511,7 @@ public partial class DashboardPage : UserControl, IPage
                 History.Add("SmartScan", $"Auto-resolved {fixable.Count} issue(s): score {snap.Score} → {after.Score}");
                 // The improvement message is sent only when the score actually rose.
                 if (after.Score > snap.Score)
-                    Ui.Main.Notify("Your PC is in better shape", $"Dranoto fixed {fixable.Count} issue(s) automatically. Health score {snap.Score} → {after.Score}.", NotifyKind.Success, "See stats", () => { Ui.Main.ShowFromTrayPublic(); Ui.Main.Navigate("Home"); });
+                    Ui.Main.Notify("Your PC is in better shape", $"Dranoto fixed {fixable.Count} issue(s) automatically. Health score {snap.Score} → {after.Score}.", NotifyKind.Success, "See stats", () => { Ui.Main.ShowFromTrayPublic(); Ui.Main.Navigate("Dashboard"); });
             }
             ShowStats();
         }

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using Dranoto.App.Controls;
 using Dranoto.Core.Maintenance;
 using Dranoto.Core.Util;
 

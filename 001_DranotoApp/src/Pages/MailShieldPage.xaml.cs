@@ -151,7 +151,7 @@ namespace Dranoto.App.Pages
                     _ = Task.Run(() => MailShield.ShareBlockedAsync());
 
                     Ui.Main.Notify("Mail Shield is on", $"{r.Accounts} mail account folder(s) protected.",
-                        NotifyKind.Success, silent: true);
+                        NotifyKind.Success);
                 }
                 finally
                 {

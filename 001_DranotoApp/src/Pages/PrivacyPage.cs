@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Dranoto.App.Ui;
 using Dranoto.Core.Performance;
 using Dranoto.Core.Privacy;
 
@@ -40,14 +39,14 @@ public partial class PrivacyPage : UserControl, IPage
         SpyStatus.Text = inUse.Count == 0
             ? "No app is using your camera or microphone right now."
             : "⚠ In use now: " + string.Join(", ", inUse.Select(a => a.App + " (" + a.Device + ")"));
-        SpyStatus.Foreground = Ui.Ui.Brush(inUse.Count == 0 ? "Good" : "Bad");
+        SpyStatus.Foreground = Ui.Brush(inUse.Count == 0 ? "Good" : "Bad");
     }
     private void Refresh_Click(object sender, RoutedEventArgs e) => RefreshAccess();
 
     private async void Tweak_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not CheckBox cb || cb.Tag is not PerformancePage.TweakRow row) return;
-        await Ui.Ui.RunAsync(null, async () =>
+        await Ui.RunAsync(null, async () =>
         {
             await row.T.SetAsync(cb.IsChecked == true);
             // IsChecked is bound OneWay, so the rows are rebuilt to show each tweak's actual state
@@ -56,10 +55,10 @@ public partial class PrivacyPage : UserControl, IPage
         });
     }
 
-    private async void Recommended_Click(object sender, RoutedEventArgs e) => await Ui.Ui.RunAsync(sender, async () =>
+    private async void Recommended_Click(object sender, RoutedEventArgs e) => await Ui.RunAsync(sender, async () =>
     {
         // The restore point is created before any setting changes.
-        await Ui.Ui.SafetyPointAsync("privacy settings");
+        await Ui.SafetyPointAsync("privacy settings");
         // Tweaks that are already applied are skipped, so clicking twice changes nothing more.
         foreach (var t in _tweaks.Where(t => t.Recommended && !t.IsApplied)) await t.SetAsync(true);
         Tweaks.ItemsSource = _tweaks.Select(t => new PerformancePage.TweakRow(t)).ToList();

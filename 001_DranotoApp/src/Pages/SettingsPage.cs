@@ -33,6 +33,7 @@ public partial class SettingsPage : UserControl, IPage
         SchedClean.IsChecked = _s.ScheduledCleanup;
         AutoDnd.IsChecked = _s.AutoDndFullScreen;
         AutoTb.IsChecked = _s.AutoUpdateThunderbirdFilter;
+        ServerUrl.Text = _s.SpamBankUrl;
         About.Text = $"Dranoto {typeof(App).Assembly.GetName().Version?.ToString(3)} · © 2026 Dranoto (Example Software Ltd) · Windows {Environment.OSVersion.Version}\n" +
                      $"Detection engine: Microsoft Defender · Data: {Paths.Data}";
         _loading = false;
@@ -68,6 +69,7 @@ public partial class SettingsPage : UserControl, IPage
         _s.ScheduledCleanup = SchedClean.IsChecked == true;
         _s.AutoDndFullScreen = AutoDnd.IsChecked == true;
         _s.AutoUpdateThunderbirdFilter = AutoTb.IsChecked == true;
+        _s.SpamBankUrl = ServerUrl.Text.Trim();
         _s.Save();
         await Ui.RunAsync(null, async () =>
         {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Win32;
-using Dranoto.App.Controls;
 
 namespace Dranoto.App.Pages;
 

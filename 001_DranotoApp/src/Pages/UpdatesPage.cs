@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Dranoto.App.Controls;
 using Dranoto.Core.Maintenance;
 using Dranoto.Core.Util;
 

@@ -230,12 +230,12 @@ namespace Dranoto.App.Pages
 
   private void ChangeMaster_Click(object sender,RoutedEventArgs e)
   {
-   string a=Ui.Prompt("New master password (10+ characters):","Change master password","",secret:true);
+   string a=Ui.Prompt("New master password (10+ characters):","Change master password","",password:true);
    if(string.IsNullOrEmpty(a))return;
    // The new master password must be at least 10 characters. An empty or cancelled prompt returns
    // without a message.
    if(a.Length<10){Ui.Info("Use at least 10 characters.");return;}
-   string b=Ui.Prompt("Repeat the new master password:","Change master password","",secret:true);
+   string b=Ui.Prompt("Repeat the new master password:","Change master password","",password:true);
    if(a!=b){Ui.Info("Passwords didn't match - nothing changed.");return;}
    _vault.ChangeMaster(a);
    Ui.Info("Master password changed.");

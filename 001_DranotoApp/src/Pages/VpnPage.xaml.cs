@@ -65,7 +65,7 @@ public partial class VpnPage : UserControl, IPage
             // in the WireGuard card.
             await ShowWarpAsync();
             await OnShownAsync();
-        }, busy: "Working…");
+        }, busyText: "Working…");
         // Hidden after RunAsync returns, including when the toggle failed.
         WarpBusy.Visibility = Visibility.Collapsed;
     }
@@ -114,7 +114,7 @@ public partial class VpnPage : UserControl, IPage
             // show it disconnected.
             await Task.Delay(1500);
             await OnShownAsync();
-        }, busy: "Connecting…");
+        }, busyText: "Connecting…");
     }
 
     private async void Disconnect_Click(object sender, RoutedEventArgs e)
@@ -155,7 +155,7 @@ public partial class VpnPage : UserControl, IPage
                 Ui.Info("WireGuard didn't install. Please try again, or install it from wireguard.com/install.\n\n" +
                         (r.Error + r.Output).Trim());
             await OnShownAsync();
-        }, busy: "Installing…");
+        }, busyText: "Installing…");
     }
 
     private async void Dns_Click(object sender, RoutedEventArgs e)
