@@ -75,6 +75,7 @@ public class CoreJobsTests
     public void Settings_RoundTripThroughTheFile()
     {
         var s = AppSettings.Load();
+        var url = s.SpamBankUrl;
         s.SpamBankUrl = "http://127.0.0.1:9/";
         s.ThreatVaultAllow = ["203.0.113.7"];
         s.Save();
@@ -84,5 +85,7 @@ public class CoreJobsTests
         s.SpamBankUrl = " ";
         s.Save();
         Assert.Equal(AppSettings.DefaultSpamBankUrl, AppSettings.Load().SpamBankUrl);
+        s.SpamBankUrl = url;
+        s.Save();
     }
 }
