@@ -14,6 +14,7 @@ static class TestHome
         Environment.SetEnvironmentVariable("DRANOTO_HOME", Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "xdg-data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "xdg-config"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch { } };
     }
 
     /// <summary>A new empty folder under the test root.</summary>
