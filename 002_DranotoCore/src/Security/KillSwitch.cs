@@ -51,7 +51,10 @@ public static class KillSwitch
         File.WriteAllText(FilePath, JsonSerializer.Serialize(state));
         var r = await Shell.PowerShellAsync(
             "Set-NetFirewallProfile -All -Enabled True -DefaultInboundAction Block -DefaultOutboundAction Block -AllowInboundRules False; " +
-            $"New-NetFirewallRule -DisplayName '{AllowRule}' -Group '{FirewallService.RuleGroup}' -Direction Outbound -Program {Shell.PsQuote(exe)} -Action Allow | Out-Null");
+            $"New-NetFirewallRule -DisplayName '{AllowRule}' -Group '{FirewallService.RuleGroup}' -Direction Outbound -Program {Shell.PsQuote(exe)} -Action Allow | Out-Null; " +
+            // Dranoto's own lookups go through Windows' DNS client, and the address lease through DHCP.
+            $"New-NetFirewallRule -DisplayName '{AllowRule}' -Group '{FirewallService.RuleGroup}' -Direction Outbound -Protocol UDP -RemotePort 53 -Service Dnscache -Action Allow | Out-Null; " +
+            $"New-NetFirewallRule -DisplayName '{AllowRule}' -Group '{FirewallService.RuleGroup}' -Direction Outbound -Protocol UDP -RemotePort 67 -Service Dhcp -Action Allow | Out-Null");
         LockWorkStation();
         History.Add("Firewall", "Kill switch: PC locked down");
         return r.Ok ? "Locked down: the internet and network are cut and the screen is locked. Only Dranoto stays online."

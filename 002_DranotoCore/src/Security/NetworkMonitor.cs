@@ -32,6 +32,8 @@ public sealed class Connection
 public sealed class NetworkMonitor
 {
     HashSet<string>? _seen;
+    /// <summary>Process names and paths by pid, kept while the pid still owns a connection.</summary>
+    Dictionary<int, (string Name, string? Path)> _owners = [];
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(8) };
 
     public event Action<Connection>? NewExternalConnection;
@@ -55,12 +57,13 @@ public sealed class NetworkMonitor
     [DllImport("iphlpapi.dll")]
     static extern uint GetExtendedTcpTable(IntPtr table, ref int size, bool sort, int family, int tableClass, uint reserved);
 
-    static List<Connection> Read()
+    List<Connection> Read()
     {
         var names = new Dictionary<int, (string Name, string? Path)>();
         (string, string?) Owner(int pid)
         {
             if (names.TryGetValue(pid, out var n)) return n;
+            if (_owners.TryGetValue(pid, out n)) return names[pid] = n;
             try
             {
                 using var p = Process.GetProcessById(pid);
@@ -103,6 +106,7 @@ public sealed class NetworkMonitor
             }
             finally { Marshal.FreeHGlobal(buf); }
         }
+        _owners = names;
         return list;
     }
 
