@@ -24,17 +24,20 @@ public sealed class AutoJob : INotifyPropertyChanged
 
     public bool Running { get; internal set; }
     public DateTime LastRun { get; internal set; }
+    /// <summary>When the job was first registered on this PC.</summary>
+    internal DateTime FirstSeen { get; set; }
     public string State { get; private set; } = "";
     public string LastText => LastRun == default ? "never" : LastRun.Date == DateTime.Today ? LastRun.ToString("HH:mm") : LastRun.ToString("dd MMM HH:mm");
 
     internal bool IsOn => Enabled?.Invoke() ?? true;
-    internal bool Due => DateTime.Now - LastRun >= Every;
+    internal DateTime NextDue => LastRun == default ? FirstSeen + FirstRunDelay : LastRun + Every;
+    internal bool Due => DateTime.Now >= NextDue;
 
     /// <summary>Works out State again and tells the listeners.</summary>
     public void Refresh()
     {
         State = Running ? "Running" : !IsOn ? "Off" : Due ? "Queued"
-              : "Next: " + ((LastRun + Every).Date == DateTime.Today ? (LastRun + Every).ToString("HH:mm") : (LastRun + Every).ToString("dd MMM HH:mm"));
+              : "Next: " + (NextDue.Date == DateTime.Today ? NextDue.ToString("HH:mm") : NextDue.ToString("dd MMM HH:mm"));
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(State)));
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Running)));
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(LastText)));
@@ -64,14 +67,14 @@ public static class QuietScheduler
         lock (Gate)
         {
             var times = Load();
-            if (times.TryGetValue(job.Name, out var last)) job.LastRun = last;
-            else
+            job.LastRun = times.GetValueOrDefault(job.Name);
+            // A job never run is due once FirstRunDelay has passed from its first registration.
+            if (!times.TryGetValue(job.Name + "#first", out var first))
             {
-                // Never run: due once FirstRunDelay has passed from now.
-                job.LastRun = DateTime.Now - job.Every + job.FirstRunDelay;
-                times[job.Name] = job.LastRun;
+                times[job.Name + "#first"] = first = DateTime.Now;
                 Save(times);
             }
+            job.FirstSeen = first;
             _jobs.RemoveAll(j => j.Name == job.Name);
             _jobs.Add(job);
         }
