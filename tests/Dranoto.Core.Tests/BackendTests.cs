@@ -169,13 +169,16 @@ public class BackendTests(BackendFixture backend)
     [Fact]
     public async Task SecurityTestDefinitions_NewerListIsCachedAndUsed()
     {
+        const string twoLines = "powershell Start-Process https://x.example/captcha-verify-4821\nWrite-Host done";
         Assert.False(await SecurityTest.RefreshAsync());   // nothing published yet
+        Assert.False(AiShield.IsClickFix(twoLines, out _));
         File.WriteAllText(Path.Combine(backend.Data, "selftest.json"), """
             {"version":7,"riskyPorts":[{"port":6379,"name":"Redis","why":"Open databases get wiped."}],"clickFixPatterns":["captcha-verify-\\d+"],"updated":"2026-12-01"}
             """);
         Assert.True(await SecurityTest.RefreshAsync());
         Assert.Equal(7, SecurityTest.Current.Version);
-        Assert.True(SecurityTest.MatchesExtraClickFix("run captcha-verify-4821 now"));
+        Assert.True(AiShield.IsClickFix(twoLines, out var why));   // the new pattern catches what the built-in rules let through
+        Assert.Contains("seen recently", why);
         Assert.Contains("\"version\":7", File.ReadAllText(Path.Combine(Paths.UserData, "security-test.json")));
     }
 
