@@ -963,8 +963,8 @@ public partial class MainWindow : Window
                        string? actionLabel = null, Action? onAction = null, bool userInitiated = false,
                        bool sticky = false, bool linger = false)
     {
-        // sticky stays until closed; linger stays a little longer than usual.
-        Toasts.Show(title, text, kind, actionLabel, onAction, userInitiated,
+        // sticky stays until closed; linger stays a little longer than usual. Either counts as asked for.
+        Toasts.Show(title, text, kind, actionLabel, onAction, userInitiated || sticky || linger,
                     sticky ? TimeSpan.FromHours(1) : linger ? TimeSpan.FromSeconds(20) : null);
     }
 
