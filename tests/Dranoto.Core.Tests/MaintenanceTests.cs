@@ -103,6 +103,12 @@ public class MaintenanceTests
         var kept = AutoCare.LastReport!;
         Assert.Equal((one.Summary, one.Finished), (kept.Summary, kept.Finished));
         Assert.False(AutoCare.Running);
+
+        s.AutoCareEnabled = true; s.Save();
+        Assert.False(AutoCare.IsDue);                                    // it just ran
+        kept.Finished = DateTime.Now.AddHours(-23);                      // when the 23-hour "Auto Care" job comes round
+        File.WriteAllText(Path.Combine(Paths.UserData, "autocare-report.json"), System.Text.Json.JsonSerializer.Serialize(kept));
+        Assert.True(AutoCare.IsDue);
     }
 
     [Fact]

@@ -43,9 +43,9 @@ public static class AutoCare
         }
     }
 
-    /// <summary>On, and 24 hours since the last run finished.</summary>
+    /// <summary>On, and 20 hours since the last run finished: below the daily job's 23-hour cadence, with room for a long run.</summary>
     public static bool IsDue => AppSettings.Load().AutoCareEnabled
-                                && (LastReport is not { } r || DateTime.Now - r.Finished >= TimeSpan.FromHours(24));
+                                && (LastReport is not { } r || DateTime.Now - r.Finished >= TimeSpan.FromHours(20));
 
     [StructLayout(LayoutKind.Sequential)] struct LastInput { public int Size; public uint Time; }
     [DllImport("user32.dll")] static extern bool GetLastInputInfo(ref LastInput info);
@@ -84,19 +84,21 @@ public static class AutoCare
             });
             await Step(s.AcJunk, "Cleaning junk", async () =>
             {
-                var c = new CleanupService();
-                await c.AnalyzeAsync(progress, ct);
-                var (freed, _, _) = await c.CleanAsync(progress, ct);
+                var (freed, _, _) = await new CleanupService().CleanAsync(progress, ct);
                 if (freed > 0) done.Add("freed " + Fmt.Bytes(freed));
             });
             await Step(s.AcRegistry, "Fixing the registry", async () =>
             {
-                var (n, _) = await RegistryCleaner.CleanAsync(await RegistryCleaner.ScanAsync());
+                var issues = await RegistryCleaner.ScanAsync();
+                if (issues.Count == 0) return;
+                var (n, _) = await RegistryCleaner.CleanAsync(issues);
                 if (n > 0) done.Add($"{n} registry fix(es)");
             });
             await Step(s.AcAppUpdates, "Updating apps", async () =>
             {
-                var n = await updates.InstallAppUpdatesAsync(await updates.SearchAppUpdatesAsync(), progress ?? new Progress<string>(), ct);
+                var apps = await updates.SearchAppUpdatesAsync();
+                if (apps.Count == 0) return;
+                var n = await updates.InstallAppUpdatesAsync(apps, progress ?? new Progress<string>(), ct);
                 if (n > 0) done.Add($"{n} app(s) updated");
             });
             await Step(s.AcWindowsUpdates, "Installing Windows updates", async () => await Install(await updates.SearchWindowsUpdatesAsync(), "Windows update(s)"));
@@ -106,14 +108,16 @@ public static class AutoCare
                 if (list.Count == 0) return;
                 var u = await updates.InstallWindowsUpdatesAsync(list, progress ?? new Progress<string>(), ct);
                 if (!u.Ok) throw new InvalidOperationException(Shell.Explain(u.Error));
-                done.Add($"{list.Count} {what}");
+                var n = UpdateService.Succeeded(list, u).Count;
+                if (n > 0) done.Add($"{n} {what}");
                 r.RestartNeeded |= UpdateService.RebootPending();
             }
             await Step(s.AcDrives, "Optimising drives", async () =>
             {
                 var opt = new DriveOptimizer();
-                foreach (var d in await opt.GetDrivesAsync()) await opt.OptimizeAsync(d, progress, ct);
-                done.Add("drives optimised");
+                var ok = 0;
+                foreach (var d in await opt.GetDrivesAsync()) if ((await opt.OptimizeAsync(d, progress, ct)).Ok) ok++;
+                if (ok > 0) done.Add("drives optimised");
             });
             await Step(s.AcBalance, "Checking drive space", async () =>
             {

@@ -49,14 +49,7 @@ public sealed class UpdateService
             "if($res.RebootRequired){ Write-Output 'REBOOT_REQUIRED' }",
             TimeSpan.FromHours(3), progress, ct);
 
-        // Exact per-title outcome from the WUA's own result codes (line "<title> - Succeeded" /
-        // "<title> - Succeeded with errors"), rather than a whole-session exit code or a crude
-        // substring match that a longer title could easily satisfy.
-        var okTitles = res.Output.Split('\n').Select(l => l.Trim())
-            .Where(l => l.EndsWith(" - Succeeded") || l.EndsWith(" - Succeeded with errors"))
-            .Select(l => l[..l.LastIndexOf(" - Succeeded", StringComparison.Ordinal)]).ToHashSet();
-        // Only titles the WUA reported as succeeded count; a failed or aborted one is left out.
-        var done = selected.Where(u => u.Title is not null && okTitles.Contains(u.Title)).ToList();
+        var done = Succeeded(selected, res);
         var drv = done.Count(u => u.IsDriver);
         // Every non-driver update counts as a Windows update, e.g. 3 done with 1 driver gives win
         // 2.
@@ -66,6 +59,19 @@ public sealed class UpdateService
         History.Add(kind,
             $"Installed {done.Count} of {titles.Count} Windows update(s){(res.Output.Contains("REBOOT_REQUIRED") ? " - restart needed" : "")}");
         return res;
+    }
+
+    /// <summary>The updates that an install's output reports as succeeded.</summary>
+    public static List<WinUpdate> Succeeded(IEnumerable<WinUpdate> selected, ShellResult res)
+    {
+        // Exact per-title outcome from the WUA's own result codes (line "<title> - Succeeded" /
+        // "<title> - Succeeded with errors"), rather than a whole-session exit code or a crude
+        // substring match that a longer title could easily satisfy.
+        var okTitles = res.Output.Split('\n').Select(l => l.Trim())
+            .Where(l => l.EndsWith(" - Succeeded") || l.EndsWith(" - Succeeded with errors"))
+            .Select(l => l[..l.LastIndexOf(" - Succeeded", StringComparison.Ordinal)]).ToHashSet();
+        // Only titles the WUA reported as succeeded count; a failed or aborted one is left out.
+        return selected.Where(u => u.Title is not null && okTitles.Contains(u.Title)).ToList();
     }
 
     // ---- winget (app updates) ----

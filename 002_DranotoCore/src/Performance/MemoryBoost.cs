@@ -21,6 +21,8 @@ public static class MemoryBoost
     [DllImport("user32.dll")] static extern IntPtr GetForegroundWindow();
     [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint pid);
     [DllImport("ntdll.dll")] static extern int NtSetSystemInformation(int infoClass, ref int info, int length);
+    [DllImport("ntdll.dll")] static extern int RtlAdjustPrivilege(int privilege, [MarshalAs(UnmanagedType.U1)] bool enable,
+        [MarshalAs(UnmanagedType.U1)] bool currentThread, [MarshalAs(UnmanagedType.U1)] out bool wasEnabled);
 
     internal static MemoryStatus Status()
     {
@@ -45,6 +47,7 @@ public static class MemoryBoost
         if (standbyCache)
         {
             var purge = 4; // MemoryPurgeStandbyList
+            RtlAdjustPrivilege(13 /* SeProfileSingleProcessPrivilege */, true, false, out _);
             if (NtSetSystemInformation(80 /* SystemMemoryListInformation */, ref purge, sizeof(int)) != 0)
                 Log.Warn("Memory boost: Windows refused to empty the standby cache");
         }

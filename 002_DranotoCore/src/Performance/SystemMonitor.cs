@@ -106,13 +106,13 @@ public sealed class SystemMonitor
         return rows.OrderByDescending(r => r.Cpu).ThenByDescending(r => r.Memory).Take(count).ToList();
     }
 
-    /// <summary>Ends the process and its children; false when Windows refuses.</summary>
+    /// <summary>Ends the process (not its children); false when Windows refuses.</summary>
     public static bool Kill(int pid)
     {
         try
         {
             using var p = Process.GetProcessById(pid);
-            p.Kill(entireProcessTree: true);
+            p.Kill();
             return p.WaitForExit(5000);
         }
         catch { return false; }
