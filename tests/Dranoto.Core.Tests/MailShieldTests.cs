@@ -60,6 +60,14 @@ public class MailShieldTests
         Assert.True(DateTime.Now - MailShield.LastApplied < TimeSpan.FromMinutes(1));
         Assert.Equal(4, steps.Seen.Count);
 
+        var url = s.SpamBankUrl; s.SpamBankUrl = "http://127.0.0.1:1"; s.Save();   // the server can't be reached
+        try
+        {
+            var offline = await MailShield.SyncAndApplyAsync(learn: true);
+            Assert.Equal((1, 0, r.Blocked), (offline.Accounts, offline.Learned, offline.Blocked));   // the saved filter
+        }
+        finally { s.SpamBankUrl = url; s.Save(); }
+
         Assert.Equal(1, ThunderbirdService.RemoveFilter());
         Assert.DoesNotContain("winner@prizes.example", File.ReadAllText(Path.Combine(_mail, "msgFilterRules.dat")));
     }

@@ -47,10 +47,10 @@ public static class WebTuneUp
         progress?.Report("Speeding up and re-securing your browsers…");
         var tweaks = BrowserShield.WebSpeed().Concat(BrowserShield.Security());
         if (AppSettings.Load().AntiTrack) tweaks = tweaks.Concat(BrowserShield.AntiTrack());
-        int set = 0;
+        int set = 0, failed = 0;
         foreach (var t in tweaks.Where(t => t.Recommended))
             try { await t.RefreshAsync(); if (!t.IsApplied) { await t.SetAsync(true); set++; } }
-            catch (Exception ex) { Log.Warn($"Web tune-up: {t.Name}: {ex.Message}"); }
+            catch (Exception ex) { Log.Warn($"Web tune-up: {t.Name}: {ex.Message}"); failed++; }
 
         progress?.Report("Checking extensions…");
         var report = new WebTuneUpReport
@@ -60,7 +60,8 @@ public static class WebTuneUp
             RiskyExtensions = BrowserShield.Extensions().Count(x => x.NeedsAction),
         };
         report.Summary = $"Cleared {Fmt.Bytes(freed)} of browser cache, refreshed DNS" +
-                         (set > 0 ? $" and switched on {set} browser setting(s)." : "; every browser setting was already on.") +
+                         (set > 0 ? $" and switched on {set} browser setting(s)." : failed > 0 ? "." : "; every browser setting was already on.") +
+                         (failed > 0 ? $" {failed} browser setting(s) couldn't be switched on." : "") +
                          (report.RiskyExtensions > 0 ? $" {report.RiskyExtensions} extension(s) need a decision." : "");
         File.WriteAllText(FilePath, JsonSerializer.Serialize(report));
         History.Add("Browser", "Web tune-up: " + report.Summary);

@@ -1,7 +1,9 @@
+using System.Net;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Dranoto.Core.Maintenance;
 using Dranoto.Core.Privacy;
+using Dranoto.Core.Spam;
 using Dranoto.Core.Util;
 
 namespace Dranoto.Core.Security;
@@ -43,6 +45,17 @@ public static class KillSwitch
         var state = new Lockdown { Since = DateTime.Now, Profiles = profiles.Output.Trim() };
         File.WriteAllText(FilePath, JsonSerializer.Serialize(state));
 
+        // The account's unlock page opens in the browser, so the server at BaseUrl stays reachable.
+        var serverRule = "";
+        try
+        {
+            var server = new Uri(SpamBankClient.BaseUrl);
+            var ips = await Dns.GetHostAddressesAsync(server.Host);
+            serverRule = $"; New-NetFirewallRule -DisplayName '{AllowRule}' -Group '{FirewallService.RuleGroup}' -Direction Outbound -Protocol TCP " +
+                         $"-RemoteAddress {string.Join(",", ips.Select(a => Shell.PsQuote(a.ToString())))} -RemotePort {server.Port} -Action Allow | Out-Null";
+        }
+        catch (Exception ex) { Log.Warn("Kill switch: couldn't look up the account server - " + ex.Message); }
+
         progress?.Report("Cutting the internet and your network…");
         var exe = Environment.ProcessPath ?? "";
         var rules = await Shell.PowerShellJsonAsync<string>(
@@ -54,7 +67,7 @@ public static class KillSwitch
             $"New-NetFirewallRule -DisplayName '{AllowRule}' -Group '{FirewallService.RuleGroup}' -Direction Outbound -Program {Shell.PsQuote(exe)} -Action Allow | Out-Null; " +
             // Dranoto's own lookups go through Windows' DNS client, and the address lease through DHCP.
             $"New-NetFirewallRule -DisplayName '{AllowRule}' -Group '{FirewallService.RuleGroup}' -Direction Outbound -Protocol UDP -RemotePort 53 -Service Dnscache -Action Allow | Out-Null; " +
-            $"New-NetFirewallRule -DisplayName '{AllowRule}' -Group '{FirewallService.RuleGroup}' -Direction Outbound -Protocol UDP -RemotePort 67 -Service Dhcp -Action Allow | Out-Null");
+            $"New-NetFirewallRule -DisplayName '{AllowRule}' -Group '{FirewallService.RuleGroup}' -Direction Outbound -Protocol UDP -RemotePort 67 -Service Dhcp -Action Allow | Out-Null" + serverRule);
         LockWorkStation();
         History.Add("Firewall", "Kill switch: PC locked down");
         return r.Ok ? "Locked down: the internet and network are cut and the screen is locked. Only Dranoto stays online."
@@ -130,7 +143,7 @@ public static class KillSwitch
         {
             progress.Report($"Overwriting {d.Name}… (this takes a long time)");
             var letter = d.Name.TrimEnd('\\');
-            var r = await Shell.RunAsync("cmd.exe", $"/c echo Y| format {letter} /FS:NTFS /P:1 /Q /Y", TimeSpan.FromHours(24));
+            var r = await Shell.RunAsync("cmd.exe", $"/c echo Y| format {letter} /FS:NTFS /P:1 /Y", TimeSpan.FromHours(24));
             if (!r.Ok) return $"Couldn't erase {letter}: " + Shell.Explain(r.Error + r.Output);
         }
         progress.Report("Shredding your files…");

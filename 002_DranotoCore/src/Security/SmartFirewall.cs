@@ -47,6 +47,7 @@ public static class SmartFirewall
                 if (!seen.Add(exe) || baseline || state.Allowed.Contains(exe, StringComparer.OrdinalIgnoreCase) || IsTrustedSigned(exe)) continue;
                 if ((await fw.BlockProgramAsync(exe)).Ok)
                     blocked.Add(new SmartBlock(exe, "Newly installed and not signed by a trusted publisher, so it can't reach the internet"));
+                else seen.Remove(exe);   // tried again on the next run
             }
             state.Seen = seen.ToList();
             File.WriteAllText(FilePath, JsonSerializer.Serialize(state));

@@ -16,7 +16,8 @@ public static partial class MailShield
         if (learn)
         {
             progress?.Report("Learning spammers from your Junk folders…");
-            learned = await LearnFromJunkAsync();
+            try { learned = await LearnFromJunkAsync(); }
+            catch (Exception ex) { Log.Warn("Mail Shield: couldn't learn from Junk - " + ex.Message); }
         }
 
         progress?.Report("Fetching your block list and the known-spam list…");
