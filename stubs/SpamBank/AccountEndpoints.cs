@@ -23,7 +23,7 @@ public static class AccountEndpoints
         name = a.Name,
         created = a.Created,
         licence = new { plan = "Free", start = a.Created, expires = 0, total_days = 0, days_left = 0, renews = "" },
-        billing = new { plan = "", price = "", period = "", payment_method = (string?)null, next_payment = (double?)null },
+        billing = new { plan = "Free", price = "", period = "", payment_method = (string?)null, next_payment = (double?)null },
         has_passkey = false,
         list_key = a.ListKey,
         devices = a.Devices.Values.Select(d => new
@@ -193,6 +193,11 @@ public static class AccountEndpoints
             if (ap.Status == "pending" && DateTime.UtcNow > ap.Expires) ap.Status = "expired";
             var status = ap.Status;
             if (status == "approved") ap.Status = "used";   // an approval counts once
+            if (status == "approved" && ap.Action == "close")
+            {
+                s.Accounts.Remove(a.Email);
+                foreach (var t in s.Sessions.Where(kv => kv.Value.Email == a.Email).Select(kv => kv.Key).ToList()) s.Sessions.TryRemove(t, out _);
+            }
             return Results.Json(new { status, action = ap.Action });
         });
         app.MapGet("/account/approve", (string id) =>

@@ -29,6 +29,13 @@ public static class SpamBankServer
     static string Reporter(HttpContext c) => c.Connection.RemoteIpAddress?.ToString() ?? "?";
     static IResult Error(int status, string text) => Results.Json(new { error = text }, statusCode: status);
     static string Norm(string v) => v.Trim().ToLowerInvariant().Replace(" ", "");
+    /// <summary>Norm, with a local number (one leading 0) in the international form of the country <paramref name="cc"/>.</summary>
+    static string Norm(string v, string? cc)
+    {
+        var n = Norm(v);
+        var c = Countries.FirstOrDefault(x => x.Code.Equals(cc ?? "", StringComparison.OrdinalIgnoreCase));
+        return c.Code != null && n.StartsWith('0') && !n.StartsWith("00") ? "+" + c.Calling + n[1..] : n;
+    }
 
     /// <summary>spam: widely reported by 3+ people; likely_spam: 2+ reports; suspicious: one.</summary>
     static string Verdict(List<SpamReport> r) =>
@@ -42,7 +49,11 @@ public static class SpamBankServer
     static List<string> BreachedDomains(Store s) =>
         s.Json("breaches.json")?.AsArray().Select(b => (string?)b?["domain"]).OfType<string>().Where(d => d.Length > 0).Distinct().ToList() ?? [];
 
-    // Country table for /api/locale: code, flag, name, calling code, example number, advice.
+    // Report categories for /api/categories; reports are filed under these names.
+    static readonly string[] PhoneCategories = ["Scam", "Robocall", "Telemarketing", "Phishing", "Silent call", "Debt / claims", "Other"];
+    static readonly string[] EmailCategories = ["Phishing", "Scam", "Marketing spam", "Malware", "Extortion", "Other"];
+
+    // Country table for /api/locale and local numbers: code, flag, name, calling code, example number, advice.
     static readonly (string Code, string Flag, string Name, string Calling, string Example, string[] Advice)[] Countries =
     [
         ("GB", "🇬🇧", "United Kingdom", "44", "07700 900123", ["Forward scam texts to 7726.", "Report scam calls to Action Fraud."]),
@@ -59,7 +70,7 @@ public static class SpamBankServer
     {
         app.MapGet("/api/lookup", (string q, string? cc) =>
         {
-            var v = Norm(q);
+            var v = Norm(q, cc);
             if (v.Length == 0) return Error(400, "Enter a phone number or email address.");
             List<SpamReport> r;
             int? domainReports = null;
@@ -108,15 +119,11 @@ public static class SpamBankServer
             });
         });
 
-        app.MapGet("/api/categories", () =>
-        {
-            var community = Community(s);
-            return Results.Json(new { threshold = 3, phone = community.Where(v => !v.Contains('@')), email = community.Where(v => v.Contains('@')) });
-        });
+        app.MapGet("/api/categories", () => Results.Json(new { threshold = 3, phone = PhoneCategories, email = EmailCategories }));
 
         app.MapPost("/api/report", (HttpContext ctx, ReportBody b) =>
         {
-            var v = Norm(b.value ?? "");
+            var v = Norm(b.value ?? "", b.country);
             if (v.Length == 0) return Error(400, "Nothing to report.");
             int n;
             lock (s.Gate)

@@ -1,7 +1,6 @@
 // Local stand-in for the Dranoto backend: the in-memory state the endpoints work on, and the files
 // it reads from its data folder (update build, breach records, password hashes, threat intel, self-test lists).
 using System.Collections.Concurrent;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace SpamBank;
@@ -73,8 +72,5 @@ public sealed class Store
     /// <summary>A JSON file from the data folder, or null when it isn't there.</summary>
     public JsonNode? Json(string name) => File.Exists(DataFile(name)) ? JsonNode.Parse(File.ReadAllText(DataFile(name))) : null;
 
-    public static string Now => DateTime.UtcNow.ToString("yyyy-MM-dd");
     public static double Unix => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-
-    public static JsonSerializerOptions Web { get; } = new(JsonSerializerDefaults.Web);
 }

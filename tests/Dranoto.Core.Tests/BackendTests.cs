@@ -18,13 +18,16 @@ public class BackendTests(BackendFixture backend)
     public async Task SpamLookup_RisesWithReportsAndFallsWhenWithdrawn()
     {
         const string number = "+447700900555";
+        var s = AppSettings.Load(); s.Country = "GB"; s.Save();
+        Assert.Contains("Robocall", (await SpamBankClient.CategoriesAsync()).Phone);
         Assert.Equal("unknown", (await SpamBankClient.LookupAsync(number)).Verdict);
         await SpamBankClient.ReportAsync(number, "scam", "fake bank", "dranoto-win");
-        await SpamBankClient.ReportAsync(number, "scam", "", "dranoto-win");
+        await SpamBankClient.ReportAsync("07700 900555", "scam", "", "dranoto-win");   // a local number counts as +44
 
         var after = await SpamBankClient.LookupAsync(number);
         Assert.Equal((2, "likely_spam"), (after.Reports, after.Verdict));
         Assert.Equal("scam", Assert.Single(after.Categories).Category);
+        Assert.Equal(2, (await SpamBankClient.LookupAsync("07700900555")).Reports);
 
         Assert.Equal(1, await SpamBankClient.WithdrawReportsAsync([number]));
         Assert.Equal(0, (await SpamBankClient.LookupAsync(number)).Reports);
@@ -86,15 +89,26 @@ public class BackendTests(BackendFixture backend)
 
         // The second PC becomes main and publishes; this PC pulls once.
         (await other.PostAsJsonAsync("device/main", new { device_id = "PC-other" })).EnsureSuccessStatusCode();
-        var published = AccountService.ExportSettings(); published["GameTurbo"] = true;
+        var published = AccountService.ExportSettings(); published["GameTurbo"] = true; published["Serial"] = "DRN-0000-0000-0000";
         (await other.PostAsJsonAsync("settings", new { settings = published })).EnsureSuccessStatusCode();
         info = (await AccountService.RefreshAsync())!;
         Assert.Equal(2, info.Devices.Count);
         Assert.False(info.ThisPcIsMain);
+        var serial = AppSettings.Load().Serial;
         Assert.Equal("Other PC", await AccountService.PullSettingsAsync());
         Assert.True(AppSettings.Load().GameTurbo);
+        Assert.Equal(serial, AppSettings.Load().Serial);   // the serial is this PC's own
         Assert.Null(await AccountService.PullSettingsAsync());
+
+        // Closing the account: once the close is approved in the browser, the account and its sessions are gone.
+        var closing = AccountService.RequireApprovalAsync("close", null, CancellationToken.None);
+        string? id = null;
+        while (id == null && !closing.IsCompleted) { await Task.Delay(50); id = backend.Store.Approvals.FirstOrDefault(kv => kv.Value.Email == email).Key; }
+        await new HttpClient().GetStringAsync(backend.Url + "/account/approve?id=" + id);
+        Assert.True(await closing);
         await AccountService.SignOutAsync();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => AccountService.SignInAsync(email, "correct horse 1", keepSignedIn: false));
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await other.GetAsync("me")).StatusCode);
     }
 
     async Task<HttpClient> SecondPcAsync(string email)

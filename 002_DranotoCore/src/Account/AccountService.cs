@@ -359,7 +359,7 @@ public static class AccountService
     /// both on export and on pull.
     /// </summary>
     private static readonly Regex DeviceOnly = new(
-        "(Applied|Done|Installed|InstallId|UserKey|Registered|Baseline|Synced|Snoozed|Checked|RepairAfterRestart|ThreatVaultBlocked|LastWeekly)",
+        "(Applied|Done|Installed|InstallId|UserKey|Registered|Baseline|Synced|Snoozed|Checked|RepairAfterRestart|ThreatVaultBlocked|LastWeekly|Serial)",
         RegexOptions.Compiled);
 
     /// <summary>Main-PC action: publish this PC's settings — every other PC copies them in

@@ -6,8 +6,8 @@ using Dranoto.Core.Util;
 namespace Dranoto.Core.Spam;
 
 /// <summary>
-/// The community list from the server — a block threshold plus the phone numbers and email
-/// addresses on it. The server defines the list; the client just uses it.
+/// The report categories from the server — a block threshold plus the category names for phone
+/// numbers and for email addresses. The server defines the list; the client just uses it.
 /// </summary>
 public sealed class SpamCategories
 {
@@ -131,7 +131,7 @@ public sealed class SpamBankClient
         return s;
     }
 
-    /// <summary>The community list: phone numbers, email addresses and the block threshold.</summary>
+    /// <summary>The report categories: phone and email category names and the block threshold.</summary>
     public static Task<SpamCategories> CategoriesAsync()
         => Send<SpamCategories>(new HttpRequestMessage(HttpMethod.Get, BaseUrl + "/api/categories"));
 
