@@ -101,7 +101,7 @@ public static class ClipboardGuard
             {
                 if (_restore != null && Ui.Confirm("Put the command back on the clipboard?\nOnly do this if you wrote it or got it from someone you trust - never from a pop-up, CAPTCHA or 'fix' page.", "Dranoto"))
                 {
-                    try { _ignoreNext = true; Clipboard.SetText(_restore); } catch { }
+                    try { _ignoreNext = true; Clipboard.SetText(_restore); } catch { _ignoreNext = false; }
                     // Cleared after one restore so the same command can't be put back twice from
                     // an old notification.
                     _restore = null;

@@ -1086,9 +1086,9 @@ public partial class MainWindow : Window
                 s.UpdateAttempts[latest.Version] = attempts + 1;
                 s.LastUpdateAttempt = DateTime.Now;
                 s.Save();
-                // Release the single-instance guard so the relaunched build can start.
-                ((App)Application.Current).ReleaseSingleInstance();
-                if (SelfUpdater.ApplyAndRestart(latest.Version)) { ExitApp(); return "Updating…"; }
+                // Once the new build is launched, the single-instance guard is released so it can
+                // start; a failed install keeps it, so no second copy starts beside this one.
+                if (SelfUpdater.ApplyAndRestart(latest.Version)) { ((App)Application.Current).ReleaseSingleInstance(); ExitApp(); return "Updating…"; }
                 if (manual)
                 {
                     Notify("Dranoto " + latest.Version + " couldn't install",

@@ -62,7 +62,7 @@ public static class Ui
     /// <summary>Themed confirmation — use for destructive or wide-ranging choices.</summary>
     public static bool Confirm(string text, string title = "Dranoto")
     {
-        var (head, body) = Split(text, "Please confirm");
+        var (head, body) = Split(text, title);
         // The severity and button verb come from phrases in the text, so rewording a message can
         // change how dangerous the dialog looks.
         var danger = text.Contains("permanent", StringComparison.OrdinalIgnoreCase)

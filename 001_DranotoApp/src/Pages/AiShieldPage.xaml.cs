@@ -34,7 +34,7 @@ public partial class AiShieldPage : UserControl, IPage
         // empty list shows "0 / 0" in Good with "Fully prepared".
         ScoreText.Foreground = Ui.Brush(done >= _items.Count - 1 ? "Good" : done >= _items.Count / 2 ? "Warn" : "Bad");
         ScoreSub.Text = done == _items.Count ? "Fully prepared" : $"{_items.Count - done} defence(s) to go";
-        FixAllBtn.Visibility = _items.Any(i => !i.Done && i.Kind == "fix" && i.Fix != null)
+        FixAllBtn.Visibility = _items.Any(i => !i.Done && i.Kind == "fix" && i.Fix != null && i.Link == null)
             ? Visibility.Visible : Visibility.Collapsed;
         Render();
     }

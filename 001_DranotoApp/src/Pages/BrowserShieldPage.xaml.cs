@@ -124,10 +124,9 @@ namespace Dranoto.App.Pages {
             await Ui.RunAsync(sender, async () => {
                 await Task.Run(() => BrowserShield.AllowExtension(x));
                 await LoadExtensions();
+                // Shown only when allowing worked; a failure is reported by RunAsync instead.
+                Ui.Info($"{x.Name} is allowed again. Reinstall it from the {x.Browser} web store if it was already removed.");
             });
-            // Shown after RunAsync returns, outside it, so it appears whatever happened inside the
-            // run.
-            Ui.Info($"{x.Name} is allowed again. Reinstall it from the {x.Browser} web store if it was already removed.");
         }
 
         private async void Trust_Click(object sender, RoutedEventArgs e) {

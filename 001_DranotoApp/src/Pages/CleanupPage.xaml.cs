@@ -52,7 +52,11 @@ public partial class CleanupPage : UserControl, IPage
         UnusedStatus.Text = "Looking for programs you don't use…";
         // Months are turned into days at 30.4 per month, e.g. 6 months → 182.4 days, 1 year →
         // 364.8 days.
-        _unused = await UnusedApps.FindAsync(TimeSpan.FromDays(Months * 30.4));
+        var months = Months;
+        var found = await UnusedApps.FindAsync(TimeSpan.FromDays(months * 30.4));
+        // The period was changed while this scan ran: the scan for the new period fills the list.
+        if (months != Months) return;
+        _unused = found;
         UnusedList.ItemsSource = _unused;
         var size = _unused.Sum(a => a.Size);
         UnusedStatus.Text = _unused.Count == 0

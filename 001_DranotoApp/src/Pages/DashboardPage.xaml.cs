@@ -277,6 +277,9 @@ public partial class DashboardPage : UserControl, IPage
             _pulseTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
             _pulseTimer.Tick += (_, _) => { if (IsVisible) UpdatePulses(); };
             _pulseTimer.Start();
+            // Off screen the timer stops, so the dispatcher doesn't keep a page nobody shows alive.
+            Loaded += (_, _) => _pulseTimer.Start();
+            Unloaded += (_, _) => _pulseTimer.Stop();
         }
         UpdatePulses();
         Activity.ItemsSource = History.Load().Take(12).ToList();
@@ -330,6 +333,8 @@ public partial class DashboardPage : UserControl, IPage
         // Filled in by Struggling with the drive that has the most room. The finding is only added
         // when a drive came back.
         DriveInfo? roomy = null;
+        // The finding from an earlier showing is replaced, not added again.
+        _findings.RemoveAll(f => f.Title.StartsWith("Windows drive nearly full"));
         if (SpaceBalancer.Struggling(out roomy) && roomy != null)
         {
             _findings.Add(new Finding("!", Ui.Brush("Warn"), $"Windows drive nearly full - {roomy.Name.TrimEnd('\\')} has {Fmt.Bytes(roomy.AvailableFreeSpace)} free", "Move big folders and unused files to the roomier drive. Open Drives → Space balancer.", "Drives", async () =>

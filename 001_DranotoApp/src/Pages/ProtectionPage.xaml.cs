@@ -132,9 +132,9 @@ public partial class ProtectionPage : UserControl, IPage
 
     /// <summary>
     /// Lets other pages start a quick scan as if the button had been clicked. The result is
-    /// discarded, the same as for a click.
+    /// discarded, the same as for a click, and nothing starts while a scan is running.
     /// </summary>
-    public void StartQuickScan() => Quick_Click(QuickBtn, new());
+    public void StartQuickScan() { if (QuickBtn.IsEnabled) Quick_Click(QuickBtn, new()); }
 
     private void Quick_Click(object sender, RoutedEventArgs e) => _ = Scan(ScanKind.Quick);
     private void Full_Click(object sender, RoutedEventArgs e) => _ = Scan(ScanKind.Full);
@@ -244,6 +244,12 @@ public partial class ProtectionPage : UserControl, IPage
                         Ui.Main.ShowFromTrayPublic();
                         Ui.Main.Navigate("Quarantine");
                     }, false);
+        }
+        catch (Exception ex)
+        {
+            Log.Error("Scan", ex);
+            History.Add("Scan", $"{kind} scan failed: {ex.Message}");
+            ScanLog.AppendText(Environment.NewLine + "✖ The scan failed: " + ex.Message + Environment.NewLine);
         }
         finally
         {
@@ -453,9 +459,12 @@ public partial class ProtectionPage : UserControl, IPage
                 }
             }
 
-            Ui.Main.Notify(remove ? "Threats removed" : "Threats quarantined",
-                $"{list.Count} threat(s) dealt with.",
-                NotifyKind.Success, null, null, true);
+            // Files still on disk, whether a fallback failed or was declined, are reported rather
+            // than counted as dealt with.
+            var still = result.Remaining.Count(System.IO.File.Exists);
+            Ui.Main.Notify(still > 0 ? (remove ? "Some files couldn't be removed" : "Some files couldn't be moved") : remove ? "Threats removed" : "Threats quarantined",
+                still > 0 ? $"{still} file(s) are locked. Close the program using them (or restart) and try again." : $"{list.Count} threat(s) dealt with.",
+                still > 0 ? NotifyKind.Warning : NotifyKind.Success, null, null, true);
             // Clears "Select all" because the refresh loads fresh threat objects with nothing
             // ticked.
             SelectAllThreats.IsChecked = false;

@@ -43,7 +43,8 @@ public partial class SettingsPage : UserControl, IPage
     private async void Changed(object sender, RoutedEventArgs e)
     {
         if (_loading) return;
-        if (!TimeSpan.TryParse(ScanTime.Text, out var t))
+        // A bare hour such as "14" is read as 14:00, not as a number of days.
+        if (!TimeSpan.TryParse(ScanTime.Text.Contains(':') ? ScanTime.Text : ScanTime.Text + ":00", out var t))
         {
             ScanTime.Text = _s.ScheduledScanTime;
             return;

@@ -362,18 +362,19 @@ public partial class SpamShieldPage : UserControl, IPage
         await Ui.RunAsync(sender, async () =>
         {
             int ok = 0, fail = 0;
+            string? limit = null;
             foreach (var j in sel)
             {
                 // The progress text shows the 1-based position of the report in progress, counting
                 // both successes and failures.
                 JunkMsg.Text = $"Reporting {ok + fail + 1}/{sel.Count}…";
                 try { await SpamBankClient.ReportAsync(j.Email, JunkCategory.SelectedItem as string ?? "Marketing spam", "", "dranoto-thunderbird"); ok++; }
-                catch (Exception ex) { fail++; if (ex.Message.Contains("limit")) { JunkMsg.Text = ex.Message; break; } }
+                catch (Exception ex) { fail++; if (ex.Message.Contains("limit")) { limit = ex.Message; break; } }
                 // Reports are spaced 120 ms apart. For example, 50 senders add about 6 seconds.
                 await Task.Delay(120);
             }
-            // This summary replaces any "limit" message shown when the loop stopped.
-            JunkMsg.Text = $"Reported {ok} sender(s){(fail > 0 ? $", {fail} failed" : "")}. Thank you!";
+            // A "limit" message that stopped the loop ends the summary in place of the thanks.
+            JunkMsg.Text = $"Reported {ok} sender(s){(fail > 0 ? $", {fail} failed" : "")}. {limit ?? "Thank you!"}";
         }, "Reporting…");
     }
 

@@ -74,7 +74,7 @@ namespace Dranoto.App.Pages
      if(!ok){LockError.Text="Wrong master password.";return;}
     }
    }
-   catch(System.Exception ex){LockError.Text=ex.Message;return;}
+   catch(System.Exception ex){UnlockBtn.Content="Unlock";LockError.Text=ex.Message;return;}
    // Master fields are cleared only after success, so on a mismatch or a wrong password the user
    // can retry.
    Master.Clear();Master2.Clear();
@@ -205,7 +205,7 @@ namespace Dranoto.App.Pages
    await Ui.RunAsync(sender,async()=>
    {
     int hits=0;
-    foreach(var v in _vault.Entries.Where(f=>f.Password.Length>0))
+    foreach(var v in _vault.Entries.Where(f=>f.Password.Length>0).ToList())
     {
      v.BreachCount=await PasswordVault.BreachCountAsync(v.Password);
      if(v.BreachCount>0)hits++;
