@@ -31,6 +31,23 @@ public class BackendTests(BackendFixture backend)
 
         Assert.Equal(1, await SpamBankClient.WithdrawReportsAsync([number]));
         Assert.Equal(0, (await SpamBankClient.LookupAsync(number)).Reports);
+
+        s.SpamBankUrl = backend.Url + "/nothing-here"; s.Save();   // an error status with an empty body
+        try { Assert.Equal("Spam Quarantine error 404", (await Assert.ThrowsAsync<InvalidOperationException>(() => SpamBankClient.LookupAsync(number))).Message); }
+        finally { s.SpamBankUrl = backend.Url; s.Save(); }
+    }
+
+    [Fact]
+    public async Task ScamCheck_FlagsWarningSignsButNotOrdinaryWordsOrABrandsOwnSignIn()
+    {
+        var plain = await ScamChecker.CheckAsync("Thanks for shopping with us. Your shipping details are below, and we wonder if you won't mind leaving a review.");
+        Assert.Empty(plain.Reasons);
+        Assert.Contains("Says you've won something", (await ScamChecker.CheckAsync("You won a gift card! Send your PIN to claim it.")).Reasons);
+        Assert.Contains((await ScamChecker.CheckAsync("+44 909 876 5432")).Reasons, r => r.StartsWith("Premium-rate"));
+
+        const string signIn = "It's a sign-in or 'verify' page on a website that doesn't belong to the company";
+        Assert.DoesNotContain(signIn, (await ScamChecker.CheckAsync("https://www.amazon.co.uk/ap/signin?return_to=amazon.co.uk")).Reasons);
+        Assert.Contains(signIn, (await ScamChecker.CheckAsync("https://secure-login.example.net/amazon/verify")).Reasons);
     }
 
     [Fact]

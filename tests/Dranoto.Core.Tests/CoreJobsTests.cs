@@ -52,10 +52,13 @@ public class CoreJobsTests
         File.WriteAllText(Path.Combine(dir, "secret.txt"), "password");
         var file = Path.Combine(TestHome.NewFolder(), "one.txt");
         File.WriteAllText(file, "x");
+        var elsewhere = Directory.CreateDirectory(Path.Combine(TestHome.NewFolder(), "kept")).Parent!.FullName;
+        Directory.CreateSymbolicLink(Path.Combine(dir, "link"), elsewhere);
 
         var (ok, failed) = await Shredder.ShredAsync([dir, file], 2, null, CancellationToken.None);
 
         Assert.Equal((2, 0), (ok, failed));
+        Assert.True(Directory.Exists(Path.Combine(elsewhere, "kept")));   // a link's target is outside the tree
         Assert.False(File.Exists(file));
         Assert.False(File.Exists(Path.Combine(dir, "secret.txt")));
         Assert.Contains(History.Load(), e => e.Area == "Shredder" || e.Detail.Contains("hredded"));
@@ -85,6 +88,11 @@ public class CoreJobsTests
         s.SpamBankUrl = " ";
         s.Save();
         Assert.Equal(AppSettings.DefaultSpamBankUrl, AppSettings.Load().SpamBankUrl);
+
+        typeof(AppSettings).GetField("_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
+        using (new FileStream(Paths.Settings, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            AppSettings.Load().Save();   // the file is locked: defaults, which must not be saved over it
+        Assert.Equal(["203.0.113.7"], AppSettings.Load().ThreatVaultAllow);
         s.SpamBankUrl = url;
         s.Save();
     }

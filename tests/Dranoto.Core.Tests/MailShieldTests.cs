@@ -23,10 +23,12 @@ public class MailShieldTests
             "user_pref(\"mail.server.server1.hostname\", \"pop.mail.example\");\n" +
             "user_pref(\"mail.identity.id1.useremail\", \"me@mail.example\");\n");
         File.WriteAllText(Path.Combine(_mail, "Junk"),
-            "From - Mon Jan 01 00:00:00 2024\nFrom: \"Prize Team\" <winner@prizes.example>\nSubject: You won\n\nClaim now\n\n" +
+            "From - Mon Jan 01 00:00:00 2024\nFrom: =?UTF-8?Q?Prize?= =?UTF-8?Q?_Team?= <winner@prizes.example>\nSubject: You won\n\nClaim now\n\n" +
             "From - Mon Jan 01 00:00:00 2024\nFrom: Prize Team <winner@prizes.example>\nSubject: Last chance\n\nClaim\n\n" +
             "From - Tue Jan 02 00:00:00 2024\nFrom: <me@mail.example>\nSubject: note to self\n\nhi\n\n" +
             "From - Tue Jan 02 00:00:00 2024\nFrom: pal@friends.example\nSubject: lunch?\n\nhi\n");
+        // The same folder's summary names the same two messages.
+        File.WriteAllText(Path.Combine(_mail, "Junk.msf"), "<(83=sender)>\n<(A1=winner@prizes.example)>\n[1(^83^A1)]\n[2(^83^A1)]\n");
     }
 
     [Fact]
@@ -34,7 +36,7 @@ public class MailShieldTests
     {
         var senders = await ThunderbirdService.JunkSendersAsync();
         var prize = Assert.Single(senders, s => s.Email == "winner@prizes.example");
-        Assert.Equal(2, prize.Count);
+        Assert.Equal((2, "Prize Team"), (prize.Count, prize.Name));
         Assert.DoesNotContain(senders, s => s.Email == "me@mail.example");
         Assert.Contains(ThunderbirdService.LastScan, a => a.Folders == 1 && a.Seen >= 2);
     }

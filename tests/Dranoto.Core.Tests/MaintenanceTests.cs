@@ -112,6 +112,15 @@ public class MaintenanceTests
     }
 
     [Fact]
+    public void StartupItems_PathFromTheCommand_AStartupFolderShortcutWhole()
+    {
+        Assert.Equal(@"C:\A B\app.exe", StartupManager.ExtractPath("\"C:\\A B\\app.exe\" -x"));
+        var shortcut = Path.Combine(Directory.CreateDirectory(Path.Combine(TestHome.NewFolder(), "Start Up")).FullName, "My Tool.lnk");
+        File.WriteAllText(shortcut, "");
+        Assert.Equal(shortcut, StartupManager.ExtractPath(shortcut));
+    }
+
+    [Fact]
     public async Task Pause_HoldsUntilItsEndOrResume()
     {
         DranotoPause.PauseFor(TimeSpan.FromHours(1));

@@ -29,6 +29,8 @@ public class PrivacyTests
               { "id": "grabber@ext", "type": "extension", "location": "app-profile", "version": "3.0",
                 "defaultLocale": { "name": "Page Grabber" }, "sourceURI": "https://files.example/grabber.xpi",
                 "userPermissions": { "permissions": ["tabs"], "origins": ["<all_urls>"] } },
+              { "id": "helper@local", "type": "extension", "location": "app-profile", "version": "1.0",
+                "defaultLocale": { "name": "Side Helper" } },
               { "id": "builtin@mozilla.org", "type": "extension", "location": "app-builtin" } ] }
             """);
         var s = AppSettings.Load(); s.TrustedExtensions = ["chrome:trustme"]; s.Save();
@@ -40,6 +42,7 @@ public class PrivacyTests
         Assert.Equal(("Low", false), (list["Notes"].Risk, list["Notes"].NeedsAction));
         Assert.Equal(("Trusted", "High", false), (list["Work tool"].Risk, list["Work tool"].RawRisk, list["Work tool"].NeedsAction));
         Assert.Equal(("High", "Firefox", true), (list["Page Grabber"].Risk, list["Page Grabber"].Browser, list["Page Grabber"].CanRemove));
+        Assert.Equal(("Medium", false), (list["Side Helper"].Risk, list["Side Helper"].FromStore));   // sideloaded, no source address
         Assert.DoesNotContain(list.Values, x => x.Id == "builtin@mozilla.org");
         Assert.Equal(["GPT Sidebar", "Page Grabber"], list.Values.Where(x => x.Risk == "High").Select(x => x.Name).Order());
         Assert.Equal("High", BrowserShield.Extensions()[0].Risk);   // riskiest first

@@ -206,7 +206,7 @@ public static class AccountService
                 catch { msg = res.ReasonPhrase ?? "Error"; }
                 // Only an auth failure on one of these signed-in endpoints drops the token.
                 if (res.StatusCode == HttpStatusCode.Unauthorized && auth
-                    && path is "me" or "device/commands" or "settings")
+                    && path.Split('?')[0] is "me" or "device/commands" or "settings")
                 {
                     // Going through the setter also deletes account.dat.
                     Token = null;
@@ -262,10 +262,11 @@ public static class AccountService
         var st = LoadState();
         st.RememberEmail = rememberEmail ? email : null;
         SaveState(st);
-        // Must be set before Token is assigned, because the setter reads it and then resets it.
-        _keepNext = keepSignedIn;
         var tok = await Call<TokenReply>(HttpMethod.Post, "login",
             new { email, password, client = "app", keep = keepSignedIn }, auth: false);
+        // Must be set before Token is assigned, because the setter reads it and then resets it, and
+        // after the call, so a failed sign-in leaves the default.
+        _keepNext = keepSignedIn;
         Token = tok!.Token;
         return await RegisterAsync();
     }

@@ -203,7 +203,7 @@ public sealed class CleanupService
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern int SHEmptyRecycleBin(IntPtr hwnd, string root, uint flags);
 
-    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    [StructLayout(LayoutKind.Sequential)]
     private struct SHQUERYRBINFO { public int cbSize; public long i64Size; public long i64NumItems; }
 
     static Task<long> RecycleBinSizeAsync()
@@ -217,11 +217,10 @@ public sealed class CleanupService
     static async Task<long> EmptyRecycleBinAsync()
     {
         // Measured before emptying, since the bin reads as empty afterwards; the result is what
-        // was in the bin, not a measured gain.
+        // was in the bin, not a measured gain, and 0 when emptying failed.
         long size = await RecycleBinSizeAsync();
         // SHERB_NOCONFIRMATION | NOPROGRESSUI | NOSOUND
-        SHEmptyRecycleBin(IntPtr.Zero, null, 0x1 | 0x2 | 0x4);
-        return size;
+        return SHEmptyRecycleBin(IntPtr.Zero, null, 0x1 | 0x2 | 0x4) == 0 ? size : 0;
     }
 
     static async Task<long> DismCleanupAsync()

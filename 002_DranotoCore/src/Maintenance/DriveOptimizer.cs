@@ -167,14 +167,14 @@ public static class DriveRescue
         // reports 0 folders.
         foreach (var (name, path) in FoldersOn(failingLetters))
         {
-            // Cancellation is only checked between folders. robocopy gets a default token, so a
-            // folder copy that is already running goes on to the end.
+            // Cancellation is checked between folders and also stops a running robocopy.
             ct.ThrowIfCancellationRequested();
             progress?.Report($"Copying {name} to {target.Label}… (files that can't be read are skipped, not retried for long)");
             // /E recursive and keep empty folders; /R:1 /W:1 so an unreadable file is abandoned in seconds rather than minutes/forever; /XJ never follows folder junctions (which on an old account can be the same directories again - a classic infinite loop); /COPY:DAT data+attributes+timestamps, no ACLs/owner (avoids access-denied on a foreign user's files); /MT:4 a gentle 4-way copy so the failing disk and the target both stay responsive; /NP /NDL /LOG+ quiet per-file log.
-            var r = await Shell.RunAsync("robocopy.exe", $"\"{path}\" \"{Path.Combine(dest, name)}\" /E /R:1 /W:1 /XJ /COPY:DAT /DCOPY:T /MT:4 /NP /NDL /LOG+:\"{log}\"", TimeSpan.FromHours(6), null, default);
+            var r = await Shell.RunAsync("robocopy.exe", $"\"{path}\" \"{Path.Combine(dest, name)}\" /E /R:1 /W:1 /XJ /COPY:DAT /DCOPY:T /MT:4 /NP /NDL /LOG+:\"{log}\"", TimeSpan.FromHours(6), null, ct);
             if (r.ExitCode < 8) copied++; else unreadable++; // 8 or above means some files in that folder failed to copy - counted, not fatal
         }
+        ct.ThrowIfCancellationRequested();
         // Count what robocopy gave up on across all folders from its log.
         try { if (File.Exists(log)) unreadable = File.ReadLines(log).Count(l => l.Contains("ERROR ", StringComparison.Ordinal) && l.Contains("Copying File", StringComparison.OrdinalIgnoreCase)); } catch { }
         // Size what landed on the target; anything that can't be read is skipped.

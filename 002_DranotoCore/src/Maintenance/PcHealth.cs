@@ -112,9 +112,9 @@ public static class PcHealth
             try
             {
                 var upd = new UpdateService();
-                var found = (await upd.SearchAsync("IsInstalled=0 and Type='Driver'")).ToList();
-                // Every pending driver update is installed, not just those for the failing
-                // devices. A throwaway Progress is passed when the caller gave none.
+                var found = (await upd.SearchAsync("IsInstalled=0 and IsHidden=0 and Type='Driver'")).ToList();
+                // Every pending driver update the user hasn't hidden is installed, not just those
+                // for the failing devices. A throwaway Progress is passed when the caller gave none.
                 if (found.Count > 0) await upd.InstallWindowsUpdatesAsync(found, progress ?? new Progress<string>());
                 after = await ProblemDevicesAsync();
                 still = devices.Where(d => after.Any(a => a.InstanceId == d.InstanceId)).ToList();
@@ -127,8 +127,7 @@ public static class PcHealth
         if (still.Any(IsIntel))
         {
             progress?.Report("Intel devices need Intel's own drivers - installing Intel Driver & Support Assistant…");
-            await Shell.RunAsync("winget", "install --id Intel.IntelDriverAndSupportAssistant -e --silent --accept-package-agreements --accept-source-agreements --disable-interactivity", TimeSpan.FromMinutes(10));
-            IntelAssistantInstalled = true;
+            IntelAssistantInstalled = (await Shell.RunAsync("winget", "install --id Intel.IntelDriverAndSupportAssistant -e --silent --accept-package-agreements --accept-source-agreements --disable-interactivity", TimeSpan.FromMinutes(10))).Ok;
         }
         // Except compares by reference, which works because still is filtered from this same
         // devices list.
@@ -157,9 +156,9 @@ public static class PcHealth
         catch { lastErr = new(); }
         foreach (var d in disks)
         {
-            // The key is model name plus size in bytes, so two drives of the same model and size
-            // share one entry.
-            string key = d.FriendlyName + "|" + d.Size;
+            // The key is the disk number plus model name and size in bytes, so two drives of the
+            // same model and size keep entries of their own.
+            string key = d.DeviceId + "|" + d.FriendlyName + "|" + d.Size;
             if (d.ReadErrorsUncorrected is long cur)
             {
                 long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();

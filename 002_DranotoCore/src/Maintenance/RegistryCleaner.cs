@@ -130,6 +130,7 @@ public static class RegistryCleaner
 
 		var n = 0;
 		var index = 0;
+		var backedUp = new HashSet<string>();
 		// All exports run before any deletion. Distinct exports a key once even when several of
 		// its values were chosen.
 		foreach (var key in chosen.Select(s => s.KeyPath).Distinct())
@@ -137,10 +138,11 @@ public static class RegistryCleaner
 			// Zero-padded names such as 0000.reg and 0001.reg keep RestoreAsync's name order equal
 			// to export order.
 			var file = Path.Combine(folder, $"{index++:D4}.reg");
-			await Shell.RunAsync("reg.exe", $"export {QuoteArg(key)} \"{file}\" /y", TimeSpan.FromSeconds(30));
+			if ((await Shell.RunAsync("reg.exe", $"export {QuoteArg(key)} \"{file}\" /y", TimeSpan.FromSeconds(30))).Ok) backedUp.Add(key);
 		}
 
-		foreach (var issue in chosen)
+		// A key whose export failed is left alone, so nothing is removed without its backup.
+		foreach (var issue in chosen.Where(i => backedUp.Contains(i.KeyPath)))
 		{
 			try
 			{

@@ -33,8 +33,9 @@ public static class Shredder
 			if (Directory.Exists(path))
 			{
 				// Longest paths go first, so nested folders are removed before their parents.
-				// Folders that are not empty because a file failed stay in place.
-				foreach (var dir in Directory.GetDirectories(path, "*", SearchOption.AllDirectories).OrderByDescending(d => d.Length))
+				// Folders that are not empty because a file failed stay in place. Links are not
+				// followed, so nothing outside the chosen tree is renamed or removed.
+				foreach (var dir in Directory.GetDirectories(path, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint }).OrderByDescending(d => d.Length))
 					try { Directory.Delete(ScrubName(dir)); } catch { }
 				try { Directory.Delete(ScrubName(path)); } catch { }
 			}

@@ -149,7 +149,7 @@ public static class SpaceBalancer
                     continue;
                 // A file counts as cold only when both its last access and its last write are
                 // older than 60 days.
-                if (f.LastAccessTime > cutoff && f.LastWriteTime > cutoff) continue;
+                if (f.LastAccessTime > cutoff || f.LastWriteTime > cutoff) continue;
                 var ext = f.Extension.ToLowerInvariant();
                 // never yank installers, virtual disks, mail stores or in-use binaries
                 if (ext is ".exe" or ".dll" or ".sys" or ".vhdx" or ".pst" or ".ost") continue;
@@ -298,9 +298,6 @@ public static class SpaceBalancer
         catch { return new(); }
     }
 
-    private static void Save(List<MoveRecord> l)
-    {
-        try { File.WriteAllText(LogFile, JsonSerializer.Serialize(l)); }
-        catch { }
-    }
+    // A failed write throws, so no further item is moved without its record.
+    private static void Save(List<MoveRecord> l) => File.WriteAllText(LogFile, JsonSerializer.Serialize(l));
 }

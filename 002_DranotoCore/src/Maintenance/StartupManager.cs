@@ -131,7 +131,8 @@ public sealed class StartupManager
     public static string? ExtractPath(string cmd)
     {
         // "C:\A B\app.exe" -x gives C:\A B\app.exe, and C:\Tools\t.exe /s gives C:\Tools\t.exe.
-        // Without .exe, the first space-separated word is taken.
+        // Without .exe, a command that is itself an existing file (a startup-folder shortcut) is
+        // taken whole, and otherwise the first space-separated word.
         cmd = Environment.ExpandEnvironmentVariables(cmd.Trim());
         if (cmd.StartsWith('"'))
         {
@@ -140,7 +141,7 @@ public sealed class StartupManager
             return end > 1 ? cmd.Substring(1, end - 1) : null;
         }
         int exe = cmd.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-        return exe > 0 ? cmd.Substring(0, exe + 4) : cmd.Split(' ')[0];
+        return exe > 0 ? cmd.Substring(0, exe + 4) : File.Exists(cmd) ? cmd : cmd.Split(' ')[0];
     }
 
     // --- logon scheduled tasks (the ones that start with the computer) ---

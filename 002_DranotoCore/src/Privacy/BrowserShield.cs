@@ -255,22 +255,22 @@ public static class BrowserShield
     {
         // CreateSubKey makes the Firefox policy key if it doesn't exist yet.
         using var k = Registry.LocalMachine.CreateSubKey(Firefox);
-        Dictionary<string, Dictionary<string, string>> settings = new();
-        // On any read or parse failure, including entries whose values aren't all strings, the map
-        // stays empty and the write below replaces the whole ExtensionSettings value with only
-        // this id's entry.
+        Dictionary<string, object> settings = new();
+        // Other entries are kept as they are, whatever their values. On a read or parse failure
+        // the map stays empty and the write below replaces the whole ExtensionSettings value with
+        // only this id's entry.
         try
         {
             if (k.GetValue("ExtensionSettings") is { } v)
             {
                 var json = v is string[] a ? string.Join("", a) : v.ToString();
-                settings = JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, string>>>(json!) ?? new();
+                settings = JsonSerializer.Deserialize<Dictionary<string, object>>(json!) ?? new();
             }
         }
         catch { }
         // Blocking replaces any existing entry for this id with one that holds only
         // installation_mode.
-        if (blocked) settings[id] = new() { ["installation_mode"] = "blocked" };
+        if (blocked) settings[id] = new Dictionary<string, string> { ["installation_mode"] = "blocked" };
         else         settings.Remove(id);
 
         // An empty map removes the value instead of writing "{}". Passing false keeps DeleteValue
@@ -377,7 +377,7 @@ public static class BrowserShield
             foreach (var idDir in Directory.GetDirectories(extDir))
             {
                 // Take the highest version folder present.
-                var version = Directory.GetDirectories(idDir).OrderByDescending(d => d).FirstOrDefault();
+                var version = Directory.GetDirectories(idDir).OrderByDescending(d => Version.TryParse(System.IO.Path.GetFileName(d).Split('_')[0], out var v) ? v : new Version()).FirstOrDefault();
                 // version is null when the id folder has no subfolders.
                 var manifest = version is null ? null : System.IO.Path.Combine(version, "manifest.json");
                 if (manifest is null || !File.Exists(manifest)) continue;
@@ -457,8 +457,8 @@ public static class BrowserShield
                     var origins = addon.TryGetProperty("userPermissions", out var uo) && uo.ValueKind == JsonValueKind.Object
                         ? Strings(uo, "origins").ToList() : new List<string>();
 
-                    // A blank sourceURI is counted as coming from the store, the same as
-                    // addons.mozilla.org.
+                    // Only an add-on installed from addons.mozilla.org counts as coming from the
+                    // store; a blank sourceURI means it was sideloaded.
                     list.Add(new BrowserExtension
                     {
                         Browser = "Firefox",
@@ -468,8 +468,7 @@ public static class BrowserShield
                         Profile = System.IO.Path.GetFileName(profile),
                         Folder = profile,
                         AllSites = origins.Any(o => o == "<all_urls>" || o == "*://*/*"),
-                        FromStore = addon.GetPropertyOrDefault("sourceURI").Contains("addons.mozilla.org") ||
-                                     addon.GetPropertyOrDefault("sourceURI").Length == 0,
+                        FromStore = addon.GetPropertyOrDefault("sourceURI").Contains("addons.mozilla.org"),
                         RiskyPermissions = userPerms.Where(p => Risky.Contains(p)).Distinct().ToList()
                     });
                 }

@@ -164,7 +164,7 @@ public static class AiShield
     {
         // 10 tries, 15-minute reset window, 15-minute lockout.
         var r = await Shell.RunAsync("net.exe", "accounts /lockoutthreshold:10 /lockoutwindow:15 /lockoutduration:15");
-        History.Add("AI Shield", "Password-guessing lockout: 10 wrong tries locks the account for 15 minutes");
+        if (r.Ok) History.Add("AI Shield", "Password-guessing lockout: 10 wrong tries locks the account for 15 minutes");
         return r.Ok ? "10 wrong passwords now locks the account for 15 minutes" : "Couldn't set the lockout: " + Shell.Explain(r.Error);
     }
 
@@ -177,7 +177,7 @@ public static class AiShield
     /// <summary>
     /// Whole words only, so "aim" or "paint" does not match "ai".
     /// </summary>
-    static readonly Regex AiName = new(@"\b(ai|gpt|chatgpt|openai|copilot|gemini|claude|deepseek|llm|assistant|summari[sz]|grammar|write|translator|sidebar)\b",
+    static readonly Regex AiName = new(@"\b(ai|gpt|chatgpt|openai|copilot|gemini|claude|deepseek|llm|assistant|summari[sz]\w*|grammar|write|translator|sidebar)\b",
         RegexOptions.IgnoreCase);
 
     /// <summary>

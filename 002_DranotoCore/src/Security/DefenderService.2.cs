@@ -65,7 +65,7 @@ public sealed class DefenderService
     }
 
     /// <summary>Forget the old read so the next ask really goes back to the engine.</summary>
-    public static void InvalidateStatus() { _lastGoodAt = DateTime.MinValue; _fallbackAt = DateTime.MinValue; }
+    public static void InvalidateStatus() { _lastGoodAt = DateTime.MinValue; _fallbackAt = DateTime.MinValue; _inflight = null; }
 
     private async Task<DefenderStatus?> LookupStatusAsync()
     {

@@ -210,7 +210,7 @@ public sealed class GuidedScan
                 }
             } else {
                 int code = DefenderService.Interpret(await Shell.RunAsync(_mpCmdRun,
-                    "-Scan -ScanType 3 -File \"" + dir + "\"", TimeSpan.FromHours(6), null, ct));
+                    "-Scan -ScanType 3 -File \"" + (dir.EndsWith('\\') ? dir + "." : dir) + "\"", TimeSpan.FromHours(6), null, ct)); // a quote right after a backslash would be escaped
                 if (code == -2 || ct.IsCancellationRequested) return (-2, threats);
                 if (code == -3) return (-3, threats);
                 if (code == 2) threats++;

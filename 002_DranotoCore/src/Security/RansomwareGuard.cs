@@ -29,10 +29,10 @@ public static class RansomwareGuard
                 {
                     using var m = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows Defender\Windows Defender Exploit Guard\Controlled Folder Access");
                     using var p = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Policies\Microsoft\Windows Defender\Windows Defender Exploit Guard\Controlled Folder Access");
-                    // The policy value takes precedence over the local setting, and any nonzero
-                    // value counts as on.
+                    // The policy value takes precedence over the local setting. Only 1 (block) counts
+                    // as on: absent is Windows' default of off, and 2 only audits.
                     var v = p?.GetValue("EnableControlledFolderAccess") ?? m?.GetValue("EnableControlledFolderAccess");
-                    _shieldOn = v == null || Convert.ToInt32(v) != 0;          // absent ⇒ treated as on
+                    _shieldOn = v != null && Convert.ToInt32(v) == 1;
                 }
                 catch { _shieldOn = true; }
             }
@@ -78,12 +78,13 @@ public static class RansomwareGuard
     /// </summary>
     public static async Task<CfaResult> AutoAllowAsync(TimeSpan? window = null)
     {
-        // The first call looks back over the given window, or 24 h. Later calls ignore the window
-        // and look back from the last call plus one minute of overlap, e.g. 11 min if the last run
-        // was 10 min ago.
+        // Until a read finds blocks, a call looks back over the given window, or 24 h. Later calls
+        // ignore the window and look back from the last read that found blocks plus one minute of
+        // overlap, e.g. 11 min if it was 10 min ago, so a failed read leaves no gap.
         var w = _lastQuery == DateTime.MinValue ? (window ?? TimeSpan.FromHours(24)) : (DateTime.Now - _lastQuery) + TimeSpan.FromMinutes(1);
-        _lastQuery = DateTime.Now;
+        var asked = DateTime.Now;
         var blocks = await RecentBlocksAsync(w);
+        if (blocks.Count > 0) _lastQuery = asked;
         var seen = Seen();
         var allowed = new List<string>();
         var needs = new List<CfaBlock>();

@@ -27,7 +27,7 @@ $f.AutoLogon = [string](RV 'HKLM:\SOFTWARE\Microsoft\Windows NT\CurrentVersion\W
 $f.SecureBoot = try{ [string](Confirm-SecureBootUEFI -ErrorAction Stop) }catch{ 'Unsupported' }
 $f.BitLocker = try{ [string](Get-BitLockerVolume -MountPoint $env:SystemDrive -ErrorAction Stop).ProtectionStatus }catch{ 'Unavailable' }
 $f.FailedLogons24h = try{ @(Get-WinEvent -FilterHashtable @{LogName='Security';Id=4625;StartTime=(Get-Date).AddDays(-1)} -ErrorAction Stop).Count }catch{ 0 }
-$f.NewAdmins = try{ @(Get-WinEvent -FilterHashtable @{LogName='Security';Id=4732;StartTime=(Get-Date).AddDays(-7)} -ErrorAction Stop).Count }catch{ 0 }
+$f.NewAdmins = try{ @(Get-WinEvent -FilterHashtable @{LogName='Security';Id=4732;StartTime=(Get-Date).AddDays(-7)} -ErrorAction Stop | Where-Object { "$($_.Properties[4].Value)" -eq 'S-1-5-32-544' }).Count }catch{ 0 }
 $f.Admins = try{ (Get-LocalGroupMember -SID 'S-1-5-32-544' -ErrorAction Stop | ForEach-Object { $_.Name }) -join ', ' }catch{ '' }
 $f.DaysSinceUpdate = try{ $h=(New-Object -ComObject Microsoft.Update.Session).CreateUpdateSearcher(); $c=$h.GetTotalHistoryCount(); if($c -gt 0){ [int]((Get-Date)-($h.QueryHistory(0,1)|Select -First 1).Date).TotalDays }else{-1} }catch{ -1 }
 $f.AutoPlay = ([int](RV 'HKCU:\Software\Microsoft\Windows\CurrentVersion\Explorer\AutoplayHandlers' DisableAutoplay 0)) -eq 0
@@ -157,7 +157,7 @@ $f.Wdigest = ([int](RV 'HKLM:\SYSTEM\CurrentControlSet\Control\SecurityProviders
         else if (facts.FailedLogons24h > 0)
             items.Add(new AuditItem { Title = $"{facts.FailedLogons24h} failed sign-in(s) in 24 hours", Detail = "Low count - usually typos.", Severity = Severity.Info });
 
-        // Counts event 4732 over the last 7 days. Admins is an empty string if the member list
+        // Counts event 4732 for the Administrators group (S-1-5-32-544) over the last 7 days. Admins is an empty string if the member list
         // could not be read.
         if (facts.NewAdmins > 0)
             items.Add(new AuditItem { Title = "Administrator group changed this week",

@@ -153,13 +153,17 @@ public static class SecurityTest
     }
 
     private static int? RegInt(RegistryKey root, string path, string name)
-        => root.OpenSubKey(path)?.GetValue(name) is int v ? v : null;
+    {
+        using var k = root.OpenSubKey(path);
+        return k?.GetValue(name) is int v ? v : null;
+    }
 
     private static async Task<string> SetReg(string path, string name, int value, string done)
     {
         // Writes under HKLM need elevation. /f overwrites an existing value without prompting.
         var r = await Shell.RunAsync("reg.exe", $"add \"HKLM\\{path}\" /v {name} /t REG_DWORD /d {value} /f");
-        History.Add("Security test", done);
+        // Recorded only on success, and not for a step with no text of its own.
+        if (r.Ok && done.Length > 0) History.Add("Security test", done);
         return r.Ok ? done : "Couldn't change it: " + Shell.Explain(r.Error);
     }
 
@@ -370,7 +374,7 @@ public static class SecurityTest
             Id = "firewall", Group = "Network", Name = "Firewall on for every network", Weight = 3,
             Why = "With the firewall off, every service on your PC is reachable by anyone on the same Wi-Fi.",
             Passed = off.Count == 0 && fw.Output.Contains('='),
-            Detail = off.Count == 0 ? "On (domain, private and public)" : "Off for: " + string.Join(", ", off),
+            Detail = off.Count > 0 ? "Off for: " + string.Join(", ", off) : fw.Output.Contains('=') ? "On (domain, private and public)" : "Couldn't read the firewall state",
             FixLabel = "Turn on", Fix = () => Ps("Set-NetFirewallProfile -All -Enabled True", "Firewall on for all networks"),
         });
 

@@ -92,8 +92,8 @@ public static class ScamChecker
         (@"\b(bitcoin|crypto|usdt|wallet address|btc)\b", "Mentions crypto payment", 20),
         (@"(parcel|package|delivery).{0,40}(fee|held|failed|redeliver|customs)", "Parcel fee / failed delivery story", 25),
         (@"\b(tax )?refund\b|you are owed|unclaimed|compensation", "Promises a refund or money owed", 15),
-        (@"(won|winner|prize|lottery|congratulations)", "Says you've won something", 20),
-        (@"(password|pin|one[- ]time (code|passcode)|otp|security code)", "Asks for a password or security code", 25),
+        (@"(\bwon\b(?!['’]t)|winner|prize|lottery|congratulations)", "Says you've won something", 20),
+        (@"(password|\bpin\b|one[- ]time (code|passcode)|\botp\b|security code)", "Asks for a password or security code", 25),
         (@"(hi mum|hi dad|new number|lost my phone)", "'Hi Mum/Dad, new number' scam pattern", 50),
         (@"(webcam|recorded you|pornographic|adult site).{0,60}", "Sextortion threat", 40),
         (@"(remote access|anydesk|teamviewer|ultraviewer|quick ?assist)", "Asks you to install remote-access software", 35),
@@ -208,7 +208,7 @@ public static class ScamChecker
         }
 
         // phone-number specifics
-        if (phones.Count > 0 && Regex.IsMatch(phones[0], @"^(\+44\s*\(?0?\)?\s*)?(09|0871|0872|0873|070)"))
+        if (phones.Count > 0 && Regex.IsMatch(phones[0], @"^(\+44\s*\(?0?\)?\s*|0)(9|871|872|873|70)"))
             Add(25, "Premium-rate or 'personal' (070) number - often used by scammers");
         // Because of short-circuiting, settings are only loaded when the first number is a non-UK
         // international one.
@@ -344,9 +344,10 @@ public static class ScamChecker
         // login/account path on an unrelated domain is a very strong tell
         var path = u.AbsolutePath + u.Query;
         // Sign-in words may be in the host or the path. They only count on a look-alike domain, or
-        // when the path names a brand key of four or more letters.
+        // when the path names a brand key of four or more letters that the host doesn't belong to.
         if (Regex.IsMatch(host + path, @"(login|signin|sign-in|verify|secure|account|update|wallet|banking|password)", RegexOptions.IgnoreCase)
-            && (lookalike || Brands.Keys.Where(b => b.Length >= 4).Any(b => path.Contains(b, StringComparison.OrdinalIgnoreCase))))
+            && (lookalike || Brands.Where(b => b.Key.Length >= 4 && !b.Value.Any(r => host == r || host.EndsWith("." + r)))
+                .Any(b => path.Contains(b.Key, StringComparison.OrdinalIgnoreCase))))
             add(25, "It's a sign-in or 'verify' page on a website that doesn't belong to the company");
     }
 

@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Security.Cryptography;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 using Dranoto.Core.Util;
 
@@ -54,10 +55,12 @@ public sealed class SpamBankClient
         using var res = await Http.SendAsync(req);
         if (!res.IsSuccessStatusCode)
         {
-            // The server's "error" text becomes the message; without it the status code is used,
-            // e.g. "Spam Quarantine error 503".
-            var err = await res.Content.ReadFromJsonAsync<Dictionary<string, string>>().ConfigureAwait(false);
-            throw new InvalidOperationException(err?.GetValueOrDefault("error") ?? $"Spam Quarantine error {(int)res.StatusCode}");
+            // The server's "error" text becomes the message; without it, or with a body that isn't
+            // JSON, the status code is used, e.g. "Spam Quarantine error 503".
+            Dictionary<string, JsonElement>? err = null;
+            try { err = await res.Content.ReadFromJsonAsync<Dictionary<string, JsonElement>>().ConfigureAwait(false); } catch { }
+            throw new InvalidOperationException((err?.GetValueOrDefault("error") is { ValueKind: JsonValueKind.String } e ? e.GetString() : null)
+                ?? $"Spam Quarantine error {(int)res.StatusCode}");
         }
         return (await res.Content.ReadFromJsonAsync<T>())!;
     }

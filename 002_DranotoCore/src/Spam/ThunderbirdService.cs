@@ -336,7 +336,9 @@ public sealed class ThunderbirdService
                 if (!LooksLikeJunk(folderName, acc)) continue;
                 try
                 {
-                    if (isSummary) ReadSummary(entry, acc.Server, map);
+                    // A folder whose mbox holds mail is read from the mbox alone, so its senders
+                    // aren't counted twice.
+                    if (isSummary) { if (!File.Exists(entry[..^4]) || new FileInfo(entry[..^4]).Length == 0) ReadSummary(entry, acc.Server, map); }
                     else if (File.Exists(entry)) ReadMbox(entry, acc.Server, map);
                     else if (Directory.Exists(Path.Combine(entry, "cur"))) ReadMaildir(entry, acc.Server, map);
                     else continue;
@@ -422,7 +424,7 @@ public sealed class ThunderbirdService
             }
             LastDeletedRejected = rejected;
         }
-        catch (Exception ex) { Log.Warn("Trash scan: " + ex.Message); }
+        catch (Exception ex) when (ex is not OperationCanceledException) { Log.Warn("Trash scan: " + ex.Message); }
 
         // The user's own addresses are removed last, whatever source added them.
         foreach (var o in own) map.Remove(o);
@@ -635,7 +637,8 @@ public sealed class ThunderbirdService
         if (!s.Contains("=?")) return s;
         // An encoded word is =?charset?Q-or-B?text?=. For example, "=?UTF-8?Q?Caf=C3=A9?=" becomes
         // "Café". An unknown charset makes GetEncoding throw, and the word is then left as it was.
-        return Regex.Replace(s, @"=\?([^?]+)\?([QqBb])\?([^?]*)\?=", m =>
+        // The space between two adjacent encoded words is dropped before decoding.
+        return Regex.Replace(s.Replace("?= =?", "?==?"), @"=\?([^?]+)\?([QqBb])\?([^?]*)\?=", m =>
         {
             try
             {
@@ -656,7 +659,7 @@ public sealed class ThunderbirdService
                 return enc.GetString(bytes.ToArray());
             }
             catch { return m.Value; }
-        }).Replace("?= =?", "");
+        });
     }
 
     private static void Add(Dictionary<string, JunkSender> map, string from, string account, DateTime? date,

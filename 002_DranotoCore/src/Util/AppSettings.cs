@@ -99,9 +99,13 @@ public sealed class AppSettings
     static readonly object Gate = new();
     static string? _text;
     static (long Ticks, long Len) _stamp;
+    /// <summary>Set on the defaults given for a file that exists but couldn't be read; Save then
+    /// leaves the file as it is.</summary>
+    bool _unread;
 
     /// <summary>
-    /// Never throws. A missing file, or an unreadable one with nothing cached, gives defaults.
+    /// Never throws. A missing file, or an unreadable one with nothing cached, gives defaults; those
+    /// given for a file that couldn't be read are never saved over it.
     /// </summary>
     public static AppSettings Load()
     {
@@ -149,6 +153,7 @@ public sealed class AppSettings
             }
             return s;
         }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return new AppSettings { _unread = true }; }
         catch { }
         return new AppSettings();
     }
@@ -158,6 +163,7 @@ public sealed class AppSettings
     /// </summary>
     public void Save()
     {
+        if (_unread) return;
         try
         {
             var json = JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true });
