@@ -157,8 +157,8 @@ $f.Wdigest = ([int](RV 'HKLM:\SYSTEM\CurrentControlSet\Control\SecurityProviders
         else if (facts.FailedLogons24h > 0)
             items.Add(new AuditItem { Title = $"{facts.FailedLogons24h} failed sign-in(s) in 24 hours", Detail = "Low count - usually typos.", Severity = Severity.Info });
 
-        // Counts event 4732 for the Administrators group (S-1-5-32-544) over the last 7 days. Admins is an empty string if the member list
-        // could not be read.
+        // Counts event 4732 for the Administrators group (S-1-5-32-544) over the last 7 days.
+        // Admins is an empty string if the member list could not be read.
         if (facts.NewAdmins > 0)
             items.Add(new AuditItem { Title = "Administrator group changed this week",
                 Detail = $"Current admins: {facts.Admins}. If you didn't add anyone, investigate.", Severity = Severity.Warning });
