@@ -196,13 +196,13 @@ public static class AccountService
             if ((int)res.StatusCode is 502 or 503 or 504 && attempt++ < 4) { res.Dispose(); await Task.Delay(1500 * attempt); continue; }
             using (res)
             {
-                var body2 = await res.Content.ReadAsStringAsync();
+                var responseBody = await res.Content.ReadAsStringAsync();
             if (!res.IsSuccessStatusCode)
             {
                 string msg;
                 // The server's JSON "error" text is preferred. An unparsable body or a missing
                 // field falls back to the reason phrase, then to "Error".
-                try { msg = JsonDocument.Parse(body2).RootElement.GetProperty("error").GetString() ?? res.ReasonPhrase ?? "Error"; }
+                try { msg = JsonDocument.Parse(responseBody).RootElement.GetProperty("error").GetString() ?? res.ReasonPhrase ?? "Error"; }
                 catch { msg = res.ReasonPhrase ?? "Error"; }
                 // Only an auth failure on one of these signed-in endpoints drops the token.
                 if (res.StatusCode == HttpStatusCode.Unauthorized && auth
@@ -217,7 +217,7 @@ public static class AccountService
                 // message.
                 throw new InvalidOperationException(msg);
             }
-            return JsonSerializer.Deserialize<T>(body2);
+            return JsonSerializer.Deserialize<T>(responseBody);
             }
         }
     }

@@ -67,7 +67,7 @@ public static class CloudflareWarp
         if (Installed) return true;
         progress?.Report("Installing Cloudflare WARP…");
         // Success is judged only by whether warp-cli.exe exists afterwards.
-        var r = await Shell.RunAsync("winget",
+        await Shell.RunAsync("winget",
             "install --id Cloudflare.Warp -e --silent --accept-package-agreements --accept-source-agreements --disable-interactivity",
             TimeSpan.FromMinutes(8));
 

@@ -217,7 +217,7 @@ public sealed class DefenderService
             progress?.Report("An antivirus update is already running - waiting for it…");
             await UpdateGate.WaitAsync();
         }
-        DefenderStatus? before = null;
+        DefenderStatus? before;
         try
         {
             // Only a caller that had to wait re-reads first. If the update it waited on left

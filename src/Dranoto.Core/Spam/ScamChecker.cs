@@ -137,7 +137,7 @@ public static class ScamChecker
 
         var emails = Regex.Matches(input, @"[A-Za-z0-9._%+\-]+@[A-Za-z0-9.\-]+\.[A-Za-z]{2,}")
             .Select(m => m.Value).Distinct().ToList();
-        urls.RemoveAll(u => u.Contains("://") == false && !u.StartsWith("www.", StringComparison.OrdinalIgnoreCase)
+        urls.RemoveAll(u => !u.Contains("://") && !u.StartsWith("www.", StringComparison.OrdinalIgnoreCase)
             && emails.Any(e => e.EndsWith("@" + u, StringComparison.OrdinalIgnoreCase) || e.Contains(u, StringComparison.OrdinalIgnoreCase)));
 
         // This matches runs of at least ten characters holding 9 to 15 digits. Spaces, hyphens and
