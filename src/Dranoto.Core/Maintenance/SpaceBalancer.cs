@@ -14,7 +14,7 @@ namespace Dranoto.Core.Maintenance;
 public static class SpaceBalancer
 {
     // KNOWNFOLDERID for the folders we can relocate through the proper API
-    private static readonly (string Name, Guid Id, Environment.SpecialFolder? Sf)[] Known =
+    private static readonly (string Name, Guid Id, Environment.SpecialFolder? SpecialFolder)[] Known =
     {
         ("Downloads", new Guid("374DE290-123F-4565-9164-39C4925E467B"), null),
         ("Videos", new Guid("18989B1D-99B5-455B-841C-AB7C74E4DDFC"), Environment.SpecialFolder.MyVideos),
@@ -102,7 +102,7 @@ public static class SpaceBalancer
 
         // 1. Whole user folders - moving one of these is the single biggest,
         // safest win: Windows and apps follow the folder's known-folder setting.
-        foreach (var (name, id, sf) in Known)
+        foreach (var (name, id, specialFolder) in Known)
         {
             var p = KnownPath(id);
             // Folders already redirected off the system drive are not offered again.
