@@ -16,42 +16,42 @@ public static class BrowserShield
     private const string Firefox  = @"SOFTWARE\Policies\Mozilla\Firefox";
 
     /// <summary>
-    /// Every tweak from P targets HKLM and is recommended unless rec is false.
+    /// Every tweak from Policy targets HKLM and is recommended unless rec is false.
     /// </summary>
-    private static RegTweak P(string cat, string name, string desc, string key, string value, object on, bool rec = true)
+    private static RegTweak Policy(string cat, string name, string desc, string key, string value, object on, bool rec = true)
         => new() { Category = cat, Name = name, Description = desc, Hive = Registry.LocalMachine, Key = key, Value = value, On = on, Recommended = rec };
 
     // ---- "Is this website safe?" ---------------------------------------------------------------
     public static List<Tweak> Security() => new()
     {
-        P("Browser", "Chrome: Enhanced Safe Browsing",
+        Policy("Browser", "Chrome: Enhanced Safe Browsing",
             "Real-time checks of sites and downloads against Google's threat lists.",
             Chrome, "SafeBrowsingProtectionLevel", 2),
-        P("Browser", "Chrome: warn about leaked passwords",
+        Policy("Browser", "Chrome: warn about leaked passwords",
             "Alerts you when a password you type was in a data breach.",
             Chrome, "PasswordLeakDetectionEnabled", 1),
-        P("Browser", "Chrome: block malware downloads",
+        Policy("Browser", "Chrome: block malware downloads",
             "Blocks downloads Google Safe Browsing knows are malware (new, legitimate software isn't blocked).",
             Chrome, "DownloadRestrictions", 4),
-        P("Browser", "Edge: trust Dranoto downloads",
+        Policy("Browser", "Edge: trust Dranoto downloads",
             "Lets Dranoto updates download in Edge.",
             @"SOFTWARE\Policies\Microsoft\Edge\SmartScreenAllowListDomains", "1", "downloads.example"),
-        P("Browser", "Edge: SmartScreen",
+        Policy("Browser", "Edge: SmartScreen",
             "Blocks phishing and malware sites.",
             Edge, "SmartScreenEnabled", 1),
-        P("Browser", "Edge: block unwanted apps",
+        Policy("Browser", "Edge: block unwanted apps",
             "SmartScreen also blocks adware/bundleware downloads.",
             Edge, "SmartScreenPuaEnabled", 1),
-        P("Browser", "Edge: typo-squatting protection",
+        Policy("Browser", "Edge: typo-squatting protection",
             "Warns on look-alike addresses (e.g. paypa1.com).",
             Edge, "TypoSquattingCheckerEnabled", 1),
-        P("Browser", "Edge: password breach monitor",
+        Policy("Browser", "Edge: password breach monitor",
             "Alerts when saved passwords appear in leaks.",
             Edge, "PasswordMonitorAllowed", 1),
-        P("Browser", "Brave: Safe Browsing",
+        Policy("Browser", "Brave: Safe Browsing",
             "Blocks known phishing and malware sites.",
             Brave, "SafeBrowsingProtectionLevel", 1),
-        P("Browser", "Firefox: block dangerous downloads",
+        Policy("Browser", "Firefox: block dangerous downloads",
             "Uses Firefox's built-in malware/phishing lists.",
             Firefox, "DisableSecurityBypass", 0, false),
     };
@@ -99,59 +99,59 @@ public static class BrowserShield
     // ---- web speed ---------------------------------------------------------
     public static List<Tweak> WebSpeed() => new()
     {
-        P("Speed", "Chrome: Memory Saver", "Frees memory from tabs you're not using so active tabs stay fast.", Chrome, "HighEfficiencyModeEnabled", 1),
-        P("Speed", "Chrome: don't run after closing", "Stops Chrome using memory and battery in the background.", Chrome, "BackgroundModeEnabled", 0),
-        P("Speed", "Edge: sleeping tabs", "Puts idle tabs to sleep to save memory and CPU.", Edge, "SleepingTabsEnabled", 1),
-        P("Speed", "Edge: no startup boost", "Edge stops pre-loading itself when Windows starts.", Edge, "StartupBoostEnabled", 0),
-        P("Speed", "Edge: don't run after closing", "Stops Edge running in the background.", Edge, "BackgroundModeEnabled", 0),
-        P("Speed", "Brave: Memory Saver", "Frees memory from inactive tabs.", Brave, "HighEfficiencyModeEnabled", 1),
-        P("Speed", "Brave: don't run after closing", "Stops Brave running in the background.", Brave, "BackgroundModeEnabled", 0),
+        Policy("Speed", "Chrome: Memory Saver", "Frees memory from tabs you're not using so active tabs stay fast.", Chrome, "HighEfficiencyModeEnabled", 1),
+        Policy("Speed", "Chrome: don't run after closing", "Stops Chrome using memory and battery in the background.", Chrome, "BackgroundModeEnabled", 0),
+        Policy("Speed", "Edge: sleeping tabs", "Puts idle tabs to sleep to save memory and CPU.", Edge, "SleepingTabsEnabled", 1),
+        Policy("Speed", "Edge: no startup boost", "Edge stops pre-loading itself when Windows starts.", Edge, "StartupBoostEnabled", 0),
+        Policy("Speed", "Edge: don't run after closing", "Stops Edge running in the background.", Edge, "BackgroundModeEnabled", 0),
+        Policy("Speed", "Brave: Memory Saver", "Frees memory from inactive tabs.", Brave, "HighEfficiencyModeEnabled", 1),
+        Policy("Speed", "Brave: don't run after closing", "Stops Brave running in the background.", Brave, "BackgroundModeEnabled", 0),
     };
 
     // ---- anti-tracking ------------------------------------------------------
     public static List<Tweak> AntiTrack() => new()
     {
-        P("AntiTrack", "Chrome: block third-party cookies",
+        Policy("AntiTrack", "Chrome: block third-party cookies",
             "Stops ad networks following you between sites. A few sites' embedded logins may need an exception.",
             Chrome, "BlockThirdPartyCookies", 1),
-        P("AntiTrack", "Chrome: turn off ad topics",
+        Policy("AntiTrack", "Chrome: turn off ad topics",
             "Chrome won't profile your interests for advertisers.",
             Chrome, "PrivacySandboxAdTopicsEnabled", 0),
-        P("AntiTrack", "Chrome: turn off site-suggested ads",
+        Policy("AntiTrack", "Chrome: turn off site-suggested ads",
             "Sites can't store ad interests in your browser.",
             Chrome, "PrivacySandboxSiteEnabledAdsEnabled", 0),
-        P("AntiTrack", "Chrome: turn off ad measurement",
+        Policy("AntiTrack", "Chrome: turn off ad measurement",
             "Stops ad-conversion reporting.",
             Chrome, "PrivacySandboxAdMeasurementEnabled", 0),
-        P("AntiTrack", "Chrome: no privacy-sandbox prompts",
+        Policy("AntiTrack", "Chrome: no privacy-sandbox prompts",
             "Required for the three settings above to apply.",
             Chrome, "PrivacySandboxPromptEnabled", 0),
 
         // Edge enum: 0=Off 1=Basic 2=Balanced 3=Strict
-        P("AntiTrack", "Edge: strict tracking prevention",
+        Policy("AntiTrack", "Edge: strict tracking prevention",
             "Blocks most trackers across sites.",
             Edge, "TrackingPrevention", 3),
-        P("AntiTrack", "Edge: block third-party cookies",
+        Policy("AntiTrack", "Edge: block third-party cookies",
             "Stops cross-site tracking cookies.",
             Edge, "BlockThirdPartyCookies", 1),
-        P("AntiTrack", "Edge: no personalised ads data",
+        Policy("AntiTrack", "Edge: no personalised ads data",
             "Edge won't send browsing data for ad personalisation.",
             Edge, "PersonalizationReportingEnabled", 0),
-        P("AntiTrack", "Edge: send Do Not Track",
+        Policy("AntiTrack", "Edge: send Do Not Track",
             "Asks sites not to track you.",
             Edge, "ConfigureDoNotTrack", 1),
 
-        P("AntiTrack", "Brave: block third-party cookies",
+        Policy("AntiTrack", "Brave: block third-party cookies",
             "Brave already blocks most trackers; this enforces cookie blocking.",
             Brave, "BlockThirdPartyCookies", 1),
 
-        P("AntiTrack", "Firefox: strict tracking protection",
+        Policy("AntiTrack", "Firefox: strict tracking protection",
             "Blocks trackers, cryptominers and fingerprinters.",
             @"SOFTWARE\Policies\Mozilla\Firefox\EnableTrackingProtection", "Value", 1),
-        P("AntiTrack", "Firefox: block fingerprinting",
+        Policy("AntiTrack", "Firefox: block fingerprinting",
             "Stops sites identifying you by your device's quirks.",
             @"SOFTWARE\Policies\Mozilla\Firefox\EnableTrackingProtection", "Fingerprinting", 1),
-        P("AntiTrack", "Firefox: no telemetry",
+        Policy("AntiTrack", "Firefox: no telemetry",
             "Firefox stops sending usage data to Mozilla.",
             Firefox, "DisableTelemetry", 1),
     };
@@ -292,28 +292,28 @@ public static class BrowserShield
         // file.
         return x.Browser switch
         {
-            "Chrome" => (rr(
+            "Chrome" => (FirstExisting(
                 System.IO.Path.Combine(pf,  @"Google\Chrome\Application\chrome.exe"),
                 System.IO.Path.Combine(pfx, @"Google\Chrome\Application\chrome.exe"),
                 System.IO.Path.Combine(lap, @"Google\Chrome\Application\chrome.exe")),
                 "chrome://extensions/?id=" + x.Id),
 
-            "Edge"   => (rr(
+            "Edge"   => (FirstExisting(
                 System.IO.Path.Combine(pfx, @"Microsoft\Edge\Application\msedge.exe"),
                 System.IO.Path.Combine(pf,  @"Microsoft\Edge\Application\msedge.exe")),
                 "edge://extensions/?id=" + x.Id),
 
-            "Brave"  => (rr(
+            "Brave"  => (FirstExisting(
                 System.IO.Path.Combine(pf,  @"BraveSoftware\Brave-Browser\Application\brave.exe"),
                 System.IO.Path.Combine(lap, @"BraveSoftware\Brave-Browser\Application\brave.exe")),
                 "brave://extensions/?id=" + x.Id),
 
-            "Opera"  => (rr(
+            "Opera"  => (FirstExisting(
                 System.IO.Path.Combine(lap, @"Programs\Opera\opera.exe"),
                 System.IO.Path.Combine(pf,  @"Opera\opera.exe")),
                 "opera://extensions"),
 
-            "Firefox" => (rr(
+            "Firefox" => (FirstExisting(
                 System.IO.Path.Combine(pf,  @"Mozilla Firefox\firefox.exe"),
                 System.IO.Path.Combine(pfx, @"Mozilla Firefox\firefox.exe")),
                 "about:addons"),
@@ -526,5 +526,5 @@ public static class BrowserShield
     /// Returns the first candidate that exists, so argument order sets which install wins (for
     /// Chrome: 64-bit, then x86, then per-user); null when none exist.
     /// </summary>
-    internal static string? rr(params string[] c) => c.FirstOrDefault(File.Exists);
+    internal static string? FirstExisting(params string[] candidates) => candidates.FirstOrDefault(File.Exists);
 }
