@@ -50,14 +50,14 @@ public static class NetworkStats
         using var d = JsonDocument.Parse(await Http.GetStringAsync(Spam.SpamBankClient.BaseUrl + "/api/network-stats"));
         var root = d.RootElement;
         var v = root.GetProperty("threat_vault");
-        long T(JsonElement e, string k) => e.TryGetProperty(k, out var x) ? x.GetInt64() : 0L;
+        long LongOrZero(JsonElement e, string k) => e.TryGetProperty(k, out var x) ? x.GetInt64() : 0L;
         return new Snapshot(
             root.GetProperty("protected_pcs").GetInt32(),
             root.GetProperty("countries").GetInt32(),
             root.GetProperty("attacks_blocked").GetInt64(),
-            T(root.GetProperty("totals"), "VirusesStopped"),
-            T(root.GetProperty("totals"), "ClickFixBlocked"),
-            T(v, "ip") + T(v, "domain") + T(v, "url") + T(v, "hash"),
+            LongOrZero(root.GetProperty("totals"), "VirusesStopped"),
+            LongOrZero(root.GetProperty("totals"), "ClickFixBlocked"),
+            LongOrZero(v, "ip") + LongOrZero(v, "domain") + LongOrZero(v, "url") + LongOrZero(v, "hash"),
             root.GetProperty("site_defence").GetProperty("banned_total").GetInt64());
     }
 }

@@ -122,9 +122,8 @@ public static class Shell
         await File.WriteAllTextAsync(file, body, new UTF8Encoding(true), ct);
         try
         {
-            var r = await RunAsync("powershell.exe",
+            return await RunAsync("powershell.exe",
                 "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"" + file + "\"", timeout, lines, ct);
-            return r;
         }
         finally
         {
