@@ -281,11 +281,11 @@ public partial class MainWindow : Window
         try
         {
             await Task.Delay(TimeSpan.FromMinutes(1));
-            var s0 = AppSettings.Load();
+            var settings = AppSettings.Load();
             // Skips when the best-settings pass has already run at version 2 or later. Otherwise
             // only tweaks introduced after the saved version are applied; 0 means all of them.
-            if (s0.BestSettingsApplied && s0.BestSettingsVersion >= 2) return;
-            int from = s0.BestSettingsApplied ? Math.Max(1, s0.BestSettingsVersion) : 0;
+            if (settings.BestSettingsApplied && settings.BestSettingsVersion >= 2) return;
+            int from = settings.BestSettingsApplied ? Math.Max(1, settings.BestSettingsVersion) : 0;
             int n = 0;
             await Task.Run(async () =>
             {
@@ -300,7 +300,7 @@ public partial class MainWindow : Window
             });
             // The version stamp is saved even when some tweaks failed. Those tweaks are then not
             // tried again until the version number goes up.
-            s0 = AppSettings.Load(); s0.BestSettingsApplied = true; s0.BestSettingsVersion = 2; s0.Save();
+            settings = AppSettings.Load(); settings.BestSettingsApplied = true; settings.BestSettingsVersion = 2; settings.Save();
             if (n > 0)
             {
                 History.Add("Performance", $"Applied {n} recommended performance setting(s)");
@@ -316,8 +316,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            var s0 = AppSettings.Load();
-            if (!s0.AntiTrack || s0.AntiTrackApplied) return;
+            var settings = AppSettings.Load();
+            if (!settings.AntiTrack || settings.AntiTrackApplied) return;
             int n = 0;
             await Task.Run(async () =>
             {
@@ -333,7 +333,7 @@ public partial class MainWindow : Window
             });
             // AntiTrackApplied is set even when individual protections failed, so this pass runs
             // only once.
-            s0 = AppSettings.Load(); s0.AntiTrackApplied = true; s0.Save();
+            settings = AppSettings.Load(); settings.AntiTrackApplied = true; settings.Save();
             if (n > 0)
             {
                 History.Add("Browser", $"AntiTrack turned on ({n} protections)");

@@ -122,10 +122,10 @@ public static class Ui
         // A running animation leaves the brush unfrozen, so a matching unfrozen brush means this
         // state is already pulsing and restarting it would jitter.
         if (card.BorderBrush is System.Windows.Media.SolidColorBrush b && b.Color == colour && !b.IsFrozen) return; // already pulsing
-        var b2 = new System.Windows.Media.SolidColorBrush(colour);
-        card.BorderBrush = b2;
+        var pulse = new System.Windows.Media.SolidColorBrush(colour);
+        card.BorderBrush = pulse;
         card.BorderThickness = new Thickness(2);
-        b2.BeginAnimation(System.Windows.Media.Brush.OpacityProperty,
+        pulse.BeginAnimation(System.Windows.Media.Brush.OpacityProperty,
             new System.Windows.Media.Animation.DoubleAnimation(1, 0.20, TimeSpan.FromSeconds(state == "Running" ? 0.7 : 1.1))
             { AutoReverse = true, RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever });
     }

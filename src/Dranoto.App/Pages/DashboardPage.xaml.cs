@@ -377,21 +377,21 @@ public partial class DashboardPage : UserControl, IPage
         else if (!def.IsDefender) { AvState.Text = def.RealTimeProtectionEnabled ? "Protected" : "OFF"; AvState.Foreground = Ui.Brush(def.RealTimeProtectionEnabled ? "Good" : "Bad"); AvDetail.Text = $"By {def.Provider}" + (def.UpToDate ? " · up to date" : " · definitions out of date") + (def.Provider.Contains("AVG", StringComparison.OrdinalIgnoreCase) || def.Provider.Contains("Avast", StringComparison.OrdinalIgnoreCase) ? " · finish uninstalling it and restart so Dranoto + Defender take over" : ""); }
         else
         {
-            var on2 = def.RealTimeProtectionEnabled;
+            var realTimeOn = def.RealTimeProtectionEnabled;
             // "Passive" appears only when protection is off and the running mode mentions Passive.
-            AvState.Text = on2 ? "Protected" : (def.AMRunningMode?.Contains("Passive") ?? false) ? "Passive" : "OFF";
-            AvState.Foreground = Ui.Brush(!on2 ? "Bad" : def.DefinitionsDue ? "Warn" : "Good");
+            AvState.Text = realTimeOn ? "Protected" : (def.AMRunningMode?.Contains("Passive") ?? false) ? "Passive" : "OFF";
+            AvState.Foreground = Ui.Brush(!realTimeOn ? "Bad" : def.DefinitionsDue ? "Warn" : "Good");
             // An out-of-date definitions file replaces "Protected" with "Update due", but only
             // while protection is on.
-            if (on2 && def.DefinitionsDue) AvState.Text = "Update due";
+            if (realTimeOn && def.DefinitionsDue) AvState.Text = "Update due";
             // A QuickScanAge above 1000 days is treated as no scan ever.
             AvDetail.Text = "Definitions " + def.DefinitionsText + " · last scan " + (def.QuickScanAge <= 1000 ? (def.QuickScanAge == 0 ? "today" : $"{def.QuickScanAge}d ago") : "never");
         }
-        // Despite its name, this value is true only when there is at least one profile and every
-        // profile is enabled. It also feeds protectedOk below.
-        var anyOff = fwProfiles.Count > 0 && fwProfiles.All(p => p.Enabled);
-        FwState.Text = fwProfiles.Count == 0 ? "Unknown" : anyOff ? "Active" : "Partly off";
-        FwState.Foreground = Ui.Brush(anyOff ? "Good" : "Bad");
+        // True only when there is at least one profile and every profile is enabled. It also feeds
+        // protectedOk below.
+        var firewallOn = fwProfiles.Count > 0 && fwProfiles.All(p => p.Enabled);
+        FwState.Text = fwProfiles.Count == 0 ? "Unknown" : firewallOn ? "Active" : "Partly off";
+        FwState.Foreground = Ui.Brush(firewallOn ? "Good" : "Bad");
         FwDetail.Text = string.Join(" · ", fwProfiles.Select(p => $"{p.Name} {(p.Enabled ? "on" : "OFF")}"));
 
         if (_scanning == 1)
@@ -421,7 +421,7 @@ public partial class DashboardPage : UserControl, IPage
             {
                 // An unknown antivirus state (def null) doesn't count against protection. Any
                 // firewall profile that is off does.
-                var protectedOk = (def == null || def.RealTimeProtectionEnabled) && anyOff;
+                var protectedOk = (def == null || def.RealTimeProtectionEnabled) && firewallOn;
                 var lastSnap = PcStats.Compare().last; var found = lastSnap?.Issues.Count ?? 0;
                 Headline.Text = protectedOk ? (found > 0 ? $"Protected · {found} thing(s) to tidy up" : "You're protected") : "Protection needs attention";
                 Headline.Foreground = Ui.Brush(!protectedOk ? "Warn" : found > 0 ? "Accent" : "Good");
@@ -678,7 +678,7 @@ public partial class DashboardPage : UserControl, IPage
                     // Which notification the user sees depends on whether Intel Driver & Support
                     // Assistant is installed.
                     if (left.Count > 0 && PcHealth.IntelAssistantInstalled)
-                        Ui.Main.Notify("Intel drivers needed", "Dranoto installed Intel Driver & Support Assistant. Open it to install Intel's latest chipset, Management Engine and graphics drivers, then restart.", NotifyKind.Warning, "Open Intel DSA", () => ShellLauncher.Open("https://www.intel.com/content/www/us/en/support/intel-driver-support-assistant.html"), sticky: true);
+                        Ui.Main.Notify("Intel drivers needed", "Dranoto installed Intel Driver & Support Assistant. Open it to install Intel's latest chipset, Management Engine and graphics drivers, then restart.", NotifyKind.Warning, "Open Intel DSA", () => ShellLauncher.Open(PcHealth.IntelDriversPage), sticky: true);
                     else if (left.Count > 0)
                         Ui.Main.Notify($"{left.Count} device(s) still need attention", string.Join(", ", left.Take(3)) + ". A restart often finishes the repair; if not, the device may need its maker's driver or be faulty.", NotifyKind.Warning, sticky: true);
                 }));

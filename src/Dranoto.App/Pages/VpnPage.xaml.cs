@@ -71,7 +71,7 @@ public partial class VpnPage : UserControl, IPage
     }
 
     private void WarpTerms_Click(object sender, RoutedEventArgs e)
-        => ShellLauncher.Open("https://www.cloudflare.com/application/terms/");
+        => ShellLauncher.Open(CloudflareWarp.TermsUrl);
 
     public async Task OnShownAsync()
     {
