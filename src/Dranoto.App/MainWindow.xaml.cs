@@ -722,10 +722,10 @@ public partial class MainWindow : Window
             Every = TimeSpan.FromHours(6), Enabled = () => !S().DeletedRepairDone && ThunderbirdService.Installed,
             Run = async () =>
             {
-                var fixed_ = await MailShield.CleanDeletedMistakesAsync();
+                var unblocked = await MailShield.CleanDeletedMistakesAsync();
                 var s = AppSettings.Load(); s.DeletedRepairDone = true; s.Save();
-                if (fixed_ > 0)
-                    Notify("Mail Shield repaired", $"{fixed_} genuine sender(s) that were wrongly blocked from your Deleted folders are unblocked again.", NotifyKind.Success);
+                if (unblocked > 0)
+                    Notify("Mail Shield repaired", $"{unblocked} genuine sender(s) that were wrongly blocked from your Deleted folders are unblocked again.", NotifyKind.Success);
             }
         });
 
