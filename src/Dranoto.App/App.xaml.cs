@@ -95,13 +95,13 @@ public static class Activity
 
     private sealed class Token : IDisposable
     {
-        private string? _s;
-        public Token(string? s) => _s = s;
+        private string? _section;
+        public Token(string? section) => _section = section;
         /// <summary>
-        /// Clearing _s makes a second Dispose a no-op, so disposing a token twice never ends
+        /// Clearing _section makes a second Dispose a no-op, so disposing a token twice never ends
         /// someone else's job in the same section.
         /// </summary>
-        public void Dispose() { if (_s != null) { End(_s); _s = null; } }
+        public void Dispose() { if (_section != null) { End(_section); _section = null; } }
     }
 }
 
