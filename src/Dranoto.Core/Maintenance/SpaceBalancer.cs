@@ -102,7 +102,7 @@ public static class SpaceBalancer
 
         // 1. Whole user folders - moving one of these is the single biggest,
         // safest win: Windows and apps follow the folder's known-folder setting.
-        foreach (var (name, id, specialFolder) in Known)
+        foreach (var (name, id, _) in Known)
         {
             var p = KnownPath(id);
             // Folders already redirected off the system drive are not offered again.
